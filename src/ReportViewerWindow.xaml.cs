@@ -1,0 +1,28 @@
+using System.Windows;
+using GaldeRio.Services;
+
+namespace GaldeRio
+{
+    public partial class ReportViewerWindow : Window
+    {
+        public ReportViewerWindow(ReportResult report)
+        {
+            InitializeComponent(); 
+            ReportHeaderService.ApplyHeader(pnlSchoolHeader);
+
+            txtTitle.Text = report.Title;
+            txtSubtitle.Text = report.Subtitle;
+            txtTotal.Text = report.TotalText;
+            dgReport.ItemsSource = report.Data.DefaultView;
+        }
+
+        private void btnPrint_Click(object sender, RoutedEventArgs e)
+        {
+            var dialog = new System.Windows.Controls.PrintDialog();
+            if (dialog.ShowDialog() == true)
+                dialog.PrintVisual(pnlReport, txtTitle.Text);
+        }
+
+        private void btnClose_Click(object sender, RoutedEventArgs e) => Close();
+    }
+}

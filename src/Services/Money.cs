@@ -1,0 +1,33 @@
+/*
+ * Converts cedi text to whole pesewas (hundredths) and back, so amounts are stored as long
+ * integers.
+ */
+using System.Globalization;
+
+namespace GaldeRio.Services;
+
+public static class Money
+{
+    /// <summary>
+    /// Strips "GHS" or "GH₵" in any case, then tries the current culture and then the invariant
+    /// one. Empty, unparseable and negative input fail. Example: "GHS 12.345" is 1234.5 hundredths,
+    /// which rounds away from zero to 1235.
+    /// </summary>
+    public static bool TryParsePesewas(string? input, out long pesewas)
+    {
+        pesewas = 0;
+        if (string.IsNullOrWhiteSpace(input)) return false;
+        var clean = input.Trim().Replace("GHS", "", StringComparison.OrdinalIgnoreCase)
+                                 .Replace("GH₵", "", StringComparison.OrdinalIgnoreCase)
+                                 .Trim();
+        if (!decimal.TryParse(clean, NumberStyles.Number, CultureInfo.CurrentCulture, out var value))
+            if (!decimal.TryParse(clean, NumberStyles.Number, CultureInfo.InvariantCulture, out value))
+                return false;
+        if (value < 0) return false;
+        pesewas = decimal.ToInt64(decimal.Round(value * 100m, 0, MidpointRounding.AwayFromZero));
+        return true;
+    }
+
+    public static string Format(long pesewas) => $"GHS {(decimal)pesewas / 100m:0.00}";
+    public static decimal ToDecimal(long pesewas) => pesewas / 100m;
+}
