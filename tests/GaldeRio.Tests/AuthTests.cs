@@ -28,7 +28,7 @@ public class AuthTests
         Assert.False(user.MustChangePassword);
 
         AuthService.Logout();
-        Assert.Same(signedIn, AuthService.CurrentUser);
+        Assert.Null(AuthService.CurrentUser);
     }
 
     [Fact]
