@@ -39,6 +39,8 @@ namespace GaldeRio
 
             if (!licenseResult.IsValid)
             {
+                // Closing the licence window, the only window so far, must not end the application.
+                ShutdownMode = ShutdownMode.OnExplicitShutdown;
                 LicenseWindow licenseWindow = new(licenseResult.Message);
                 licenseWindow.ShowDialog();
 
@@ -73,6 +75,7 @@ namespace GaldeRio
             }
 
             new LoginWindow().Show();
+            ShutdownMode = ShutdownMode.OnLastWindowClose;
         }
 
         private static void OnWindowLoaded(object sender, RoutedEventArgs e)

@@ -1,0 +1,149 @@
+/*
+ * Tests the services that startup, the dashboard and the owner information window call: the
+ * schema and seed data from Initialize, the licence gate with no stored licence, the term week
+ * count from the saved calendar, the school finance totals and the owner profile.
+ */
+using GaldeRio.Services;
+using Xunit;
+
+namespace GaldeRio.Tests;
+
+public class StartupTests
+{
+    [Fact]
+    public void Initialize_CreatesSchemaAndSeedsCycleAndAdmin()
+    {
+        DatabaseService.Initialize();
+
+        using var connection = DatabaseService.OpenConnection();
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name IN ('Students', 'Staff', 'SystemSettings', 'TermBills', 'Payments', 'Attendance', 'Users', 'SbaScores')";
+        Assert.Equal(8L, command.ExecuteScalar());
+        command.CommandText = "SELECT Role FROM Users WHERE Username = 'admin'";
+        Assert.Equal("System Admin", command.ExecuteScalar());
+
+        Assert.NotEqual("", DatabaseService.GetSetting("ActiveYear", ""));
+        Assert.NotEqual("", DatabaseService.GetSetting("ActiveTerm", ""));
+    }
+
+    [Fact]
+    public async Task CheckLicense_WithNoStoredLicense_IsLocked()
+    {
+        DatabaseService.SaveSetting("License:PayloadJson", "");
+        DatabaseService.SaveSetting("License:Signature", "");
+
+        var result = await LicenseService.CheckLicenseAsync();
+
+        Assert.False(result.IsValid);
+        Assert.Contains("No active license found", result.Message);
+    }
+
+    [Fact]
+    public void GetActiveTermInfo_CountsWeeksAndCurrentWeekFromCalendar()
+    {
+        var prefix = DatabaseService.GetTermSettingPrefix(DatabaseService.GetAcademicCycle());
+        // The Monday two weeks before this week's Monday, so today is in week 3 on any weekday.
+        var start = DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7) - 14);
+        DatabaseService.SaveSetting(prefix + "StartDate", start.ToString("yyyy-MM-dd"));
+        DatabaseService.SaveSetting(prefix + "EndDate", start.AddDays(7 * 11 + 4).ToString("yyyy-MM-dd"));
+        DatabaseService.SaveSetting(prefix + "Weeks", "");
+
+        var info = DatabaseService.GetActiveTermInfo();
+        Assert.Equal(12, info.WeekCount);
+        Assert.Equal(3, info.CurrentWeek);
+        Assert.Equal(12, info.WeekLabels.Count);
+
+        // A saved week count wins over the dates and caps the current week.
+        DatabaseService.SaveSetting(prefix + "Weeks", "2");
+        info = DatabaseService.GetActiveTermInfo();
+        Assert.Equal(2, info.WeekCount);
+        Assert.Equal(2, info.CurrentWeek);
+    }
+
+    [Fact]
+    public void GetSchoolTotals_SumsBillsAndPaymentsUpToTheCycle()
+    {
+        var cycle = DatabaseService.GetAcademicCycle();
+        var department = "Dept-" + Guid.NewGuid().ToString("N");
+        var before = FinanceService.GetSchoolTotals(cycle);
+
+        using (var connection = DatabaseService.OpenConnection())
+        {
+            long firstStudent = 0;
+            for (var i = 0; i < 2; i++)
+            {
+                using var student = connection.CreateCommand();
+                student.CommandText =
+                    """
+                    INSERT INTO Students (FirstName, LastName, DOB, Gender, StudentGroup, EntryGroup, Department, ClassLevel, Address, FatherName, FatherPhone, MotherName, MotherPhone)
+                    VALUES ('Totals', 'Pupil', '2015-01-01', 'Male', 'Existing', 'Existing', @department, 'Basic 1', '-', '-', '-', '-', '-');
+                    SELECT last_insert_rowid();
+                    """;
+                student.Parameters.AddWithValue("@department", department);
+                var id = (long)student.ExecuteScalar()!;
+                if (i == 0) firstStudent = id;
+            }
+
+            // One bill in the cycle (charged to both students) and one in a far later cycle.
+            foreach (var (year, amount) in new[] { (cycle.Year, 50000L), ("2999-3000", 70000L) })
+            {
+                using var bill = connection.CreateCommand();
+                bill.CommandText =
+                    """
+                    INSERT INTO TermBills (AcademicYear, Term, Category, Department, BillType, ClassLevel, BillName, Amount, AmountPesewas)
+                    VALUES (@year, @term, 'Existing Student Bill', @department, 'Tuition / Main Fee', 'All', '', @amount / 100.0, @amount)
+                    """;
+                bill.Parameters.AddWithValue("@year", year);
+                bill.Parameters.AddWithValue("@term", cycle.Term);
+                bill.Parameters.AddWithValue("@department", department);
+                bill.Parameters.AddWithValue("@amount", amount);
+                bill.ExecuteNonQuery();
+            }
+
+            foreach (var (year, amount) in new[] { (cycle.Year, 30000L), ("2999-3000", 9000L) })
+            {
+                using var payment = connection.CreateCommand();
+                payment.CommandText =
+                    """
+                    INSERT INTO Payments (StudentId, FeeType, Amount, AmountPesewas, PaymentDate, Term, AcademicYear)
+                    VALUES (@studentId, 'School Fees', @amount / 100.0, @amount, '2026-01-01', @term, @year)
+                    """;
+                payment.Parameters.AddWithValue("@studentId", firstStudent);
+                payment.Parameters.AddWithValue("@amount", amount);
+                payment.Parameters.AddWithValue("@term", cycle.Term);
+                payment.Parameters.AddWithValue("@year", year);
+                payment.ExecuteNonQuery();
+            }
+        }
+
+        var after = FinanceService.GetSchoolTotals(cycle);
+        Assert.Equal(100000L, after.TotalBillPesewas - before.TotalBillPesewas);
+        Assert.Equal(30000L, after.TotalCollectedPesewas - before.TotalCollectedPesewas);
+        Assert.Equal(70000L, after.BalancePesewas - before.BalancePesewas);
+    }
+
+    [Fact]
+    public void OwnerProfile_SavesTrimmedFieldsAndCopiesTheLogo()
+    {
+        var logo = Path.Combine(Path.GetTempPath(), "crest-" + Guid.NewGuid().ToString("N") + ".PNG");
+        File.WriteAllBytes(logo, [1, 2, 3]);
+
+        OwnerProfileService.SaveProfile(new OwnerProfile
+        {
+            SchoolName = "  Startup Academy ",
+            SchoolAddress = "Box 1, Accra",
+            OwnerName = " Ama Owner",
+            OwnerNumber = "0240000000 ",
+            SchoolLogoPath = logo
+        }, logo);
+
+        var profile = OwnerProfileService.GetProfile();
+        Assert.Equal("Startup Academy", profile.SchoolName);
+        Assert.Equal("Box 1, Accra", profile.SchoolAddress);
+        Assert.Equal("Ama Owner", profile.OwnerName);
+        Assert.Equal("0240000000", profile.OwnerNumber);
+        Assert.Equal("SchoolLogo.png", Path.GetFileName(profile.SchoolLogoPath));
+        Assert.NotEqual(logo, profile.SchoolLogoPath);
+        Assert.Equal([1, 2, 3], File.ReadAllBytes(profile.SchoolLogoPath!));
+    }
+}
