@@ -16,6 +16,14 @@ namespace GaldeRio
             dgReport.ItemsSource = report.Data.DefaultView;
         }
 
+        private void dgReport_AutoGeneratingColumn(object sender, System.Windows.Controls.DataGridAutoGeneratingColumnEventArgs e)
+        {
+            // Binds by indexer, so a column name with dots (the subjects "R.M.E" and "O.W.O.P") is not
+            // read as a property chain.
+            if (e.Column is System.Windows.Controls.DataGridBoundColumn column)
+                column.Binding = new System.Windows.Data.Binding($"[{e.PropertyName}]");
+        }
+
         private void btnPrint_Click(object sender, RoutedEventArgs e)
         {
             var dialog = new System.Windows.Controls.PrintDialog();

@@ -72,7 +72,7 @@ namespace GaldeRio
             filter.ShowDialog();
             // Runs only after Continue. Cancelling or closing the dialog leaves Accepted false and
             // shows nothing.
-            if (filter.Accepted) ShowReport(ReportService.StudentList(departmentName: filter.SelectedDepartment));
+            if (filter.Accepted) ShowReport(ReportService.StudentList(department: filter.SelectedDepartment));
         }
 
         private void btnStudentListClass_Click(object sender, RoutedEventArgs e)
@@ -81,7 +81,7 @@ namespace GaldeRio
                 return;
             var filter = new ReportFilterWindow("Student List By Class", false, true, false) { Owner = this };
             filter.ShowDialog();
-            if (filter.Accepted) ShowReport(ReportService.StudentList(className: filter.SelectedClass));
+            if (filter.Accepted) ShowReport(ReportService.StudentList(classLevel: filter.SelectedClass));
         }
 
         private void btnDebtors_Click(object sender, RoutedEventArgs e)

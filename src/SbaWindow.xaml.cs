@@ -89,8 +89,8 @@ public partial class SbaWindow : Window
     }
 
     /// <summary>
-    /// Clearing the grid makes btnSave_Click refuse to save until Load is pressed again for the new
-    /// class.
+    /// Also wired to cmbSubject. Clearing the grid makes btnSave_Click refuse to save until Load is
+    /// pressed again for the new class or subject.
     /// </summary>
     private void cmbClass_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
@@ -185,7 +185,7 @@ public partial class SbaWindow : Window
     private void btnSave_Click(object sender, RoutedEventArgs e)
     {
         // A null ItemsSource means nothing has been loaded since the window opened or since the
-        // class last changed.
+        // class or subject last changed.
         if (cmbClass.SelectedItem == null || cmbSubject.SelectedItem == null || dgSba.ItemsSource == null)
         {
             MessageBox.Show(

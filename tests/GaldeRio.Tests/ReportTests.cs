@@ -1,0 +1,255 @@
+/*
+ * Tests of the reports and academics services (ReportService, SbaGradingService, SbaReportService)
+ * on students, bills, payments and SBA scores written with the same SQL as RegistrationWindow,
+ * BillingWindow, PaymentWindow and SbaWindow. Each test uses its own department or class, so rows
+ * of other tests in the shared database do not reach it.
+ */
+using GaldeRio.Services;
+using Xunit;
+
+namespace GaldeRio.Tests;
+
+public class ReportTests
+{
+    private static string Unique(string prefix) => prefix + " " + Guid.NewGuid().ToString("N")[..8];
+
+    /// <summary>RegistrationWindow's INSERT for a new registration.</summary>
+    private static int SaveStudent(string first, string middle, string last, string department, string classLevel)
+    {
+        var cycle = DatabaseService.GetAcademicCycle();
+        using var connection = DatabaseService.OpenConnection();
+        using var command = connection.CreateCommand();
+        command.CommandText = """
+            INSERT INTO Students
+                (FirstName, MiddleName, LastName, DOB, Gender, StudentGroup, EntryGroup, EnrollmentAcademicYear, EnrollmentTerm, Age, Department, ClassLevel, Address, FatherName, FatherPhone, MotherName, MotherPhone, SpecialConditions)
+            VALUES
+                (@first, @middle, @last, '2015-01-01', 'Female', 'Existing', 'Existing', @year, @term, 10, @dept, @class, 'Accra', 'Father', '+233200000001', 'Mother', '+233200000002', '');
+            SELECT last_insert_rowid();
+            """;
+        command.Parameters.AddWithValue("@first", first);
+        command.Parameters.AddWithValue("@middle", string.IsNullOrWhiteSpace(middle) ? DBNull.Value : middle);
+        command.Parameters.AddWithValue("@last", last);
+        command.Parameters.AddWithValue("@year", cycle.Year);
+        command.Parameters.AddWithValue("@term", cycle.Term);
+        command.Parameters.AddWithValue("@dept", department);
+        command.Parameters.AddWithValue("@class", classLevel);
+        return Convert.ToInt32(command.ExecuteScalar());
+    }
+
+    /// <summary>BillingWindow's INSERT for an Existing Student Bill of type Tuition / Main Fee.</summary>
+    private static void SaveTuitionBill(string department, long amountPesewas)
+    {
+        var cycle = DatabaseService.GetAcademicCycle();
+        using var connection = DatabaseService.OpenConnection();
+        using var command = connection.CreateCommand();
+        command.CommandText = """
+            INSERT INTO TermBills (AcademicYear, Term, Category, Department, BillType, ClassLevel, BillName, Amount, AmountPesewas)
+            VALUES (@year, @term, 'Existing Student Bill', @department, 'Tuition / Main Fee', 'All', 'Tuition / Main Fee', @legacyAmount, @amountPesewas)
+            """;
+        command.Parameters.AddWithValue("@year", cycle.Year);
+        command.Parameters.AddWithValue("@term", cycle.Term);
+        command.Parameters.AddWithValue("@department", department);
+        command.Parameters.AddWithValue("@legacyAmount", Money.ToDecimal(amountPesewas));
+        command.Parameters.AddWithValue("@amountPesewas", amountPesewas);
+        command.ExecuteNonQuery();
+    }
+
+    /// <summary>PaymentWindow.SavePayment.</summary>
+    private static void SavePayment(int studentId, long amountPesewas, DateTimeOffset paymentDate)
+    {
+        var cycle = DatabaseService.GetAcademicCycle();
+        using var connection = DatabaseService.OpenConnection();
+        using var command = connection.CreateCommand();
+        command.CommandText = """
+            INSERT INTO Payments (StudentId, FeeType, Amount, AmountPesewas, PaymentDate, Term, AcademicYear)
+            VALUES (@studentId, 'School Fees', @legacyAmount, @amountPesewas, @paymentDate, @term, @year)
+            """;
+        command.Parameters.AddWithValue("@studentId", studentId);
+        command.Parameters.AddWithValue("@legacyAmount", Money.ToDecimal(amountPesewas));
+        command.Parameters.AddWithValue("@amountPesewas", amountPesewas);
+        command.Parameters.AddWithValue("@paymentDate", paymentDate.ToString("O"));
+        command.Parameters.AddWithValue("@term", cycle.Term);
+        command.Parameters.AddWithValue("@year", cycle.Year);
+        command.ExecuteNonQuery();
+    }
+
+    /// <summary>
+    /// SbaWindow.btnSave_Click for one class and subject: scores as SbaRow.Recalculate computes
+    /// them (marks given as sub-total and exam mark) and competition-ranked subject positions.
+    /// </summary>
+    private static void SaveSba(string classLevel, string subject, params (int StudentId, decimal SubTotal, decimal ExamMark)[] marks)
+    {
+        var cycle = DatabaseService.GetAcademicCycle();
+        var totals = marks.Select(m => Math.Round(m.SubTotal * 0.5M, 2) + Math.Round(m.ExamMark * 0.5M, 2)).ToList();
+        using var connection = DatabaseService.OpenConnection();
+        for (var i = 0; i < marks.Length; i++)
+        {
+            var grade = SbaGradingService.Grade(totals[i]);
+            using var command = connection.CreateCommand();
+            command.CommandText = """
+                INSERT INTO SbaScores
+                    (StudentId, AcademicYear, Term, ClassLevel, Subject, ClassTest1, ClassTest2, ClassTest3, ClassTest4, MidTerm, HomeProject, SubTotal, ClassScore, ExamMark, ExamScore, TotalScore, Grade, Remark, SubjectPosition, UpdatedAt)
+                VALUES
+                    (@studentId, @year, @term, @classLevel, @subject, 0, 0, 0, 0, 0, @subTotal, @subTotal, @classScore, @examMark, @examScore, @totalScore, @grade, @remark, @position, @updatedAt)
+                """;
+            command.Parameters.AddWithValue("@studentId", marks[i].StudentId);
+            command.Parameters.AddWithValue("@year", cycle.Year);
+            command.Parameters.AddWithValue("@term", cycle.Term);
+            command.Parameters.AddWithValue("@classLevel", classLevel);
+            command.Parameters.AddWithValue("@subject", subject);
+            command.Parameters.AddWithValue("@subTotal", marks[i].SubTotal);
+            command.Parameters.AddWithValue("@classScore", Math.Round(marks[i].SubTotal * 0.5M, 2));
+            command.Parameters.AddWithValue("@examMark", marks[i].ExamMark);
+            command.Parameters.AddWithValue("@examScore", Math.Round(marks[i].ExamMark * 0.5M, 2));
+            command.Parameters.AddWithValue("@totalScore", totals[i]);
+            command.Parameters.AddWithValue("@grade", grade.Grade);
+            command.Parameters.AddWithValue("@remark", grade.Remark);
+            command.Parameters.AddWithValue("@position", 1 + totals.Count(total => total > totals[i]));
+            command.Parameters.AddWithValue("@updatedAt", DateTimeOffset.Now.ToString("O"));
+            command.ExecuteNonQuery();
+        }
+    }
+
+    [Fact]
+    public void StudentList_ListsAllByDepartmentAndByClass()
+    {
+        var department = Unique("Dept");
+        var classA = Unique("Class");
+        var classB = Unique("Class");
+        var ama = SaveStudent("Ama", "  ", "Mensah", department, classA);
+        var kofi = SaveStudent("Kofi", "Yaw", "Boateng", department, classA);
+        var esi = SaveStudent("Esi", "", "Owusu", department, classB);
+
+        var all = ReportService.StudentList();
+        var byDepartment = ReportService.StudentList(department: department);
+        var byClass = ReportService.StudentList(classLevel: classA);
+
+        var allIds = all.Data!.Rows.Cast<System.Data.DataRow>().Select(row => Convert.ToInt32(row["Id"])).ToList();
+        Assert.Subset(allIds.ToHashSet(), new HashSet<int> { ama, kofi, esi });
+        Assert.Equal("Entire School", all.Subtitle);
+        Assert.Equal(3, byDepartment.Data!.Rows.Count);
+        Assert.Equal(department, byDepartment.Subtitle);
+        var names = byClass.Data!.Rows.Cast<System.Data.DataRow>().Select(row => row["FullName"].ToString()).ToList();
+        Assert.Equal(["Kofi Yaw Boateng", "Ama Mensah"], names);
+        Assert.Equal("Total Students: 2", byClass.TotalText);
+    }
+
+    [Fact]
+    public void DebtorsList_KeepsStudentsAtOrBelowTheCutoffWhoStillOwe()
+    {
+        var department = Unique("Dept");
+        var classLevel = Unique("Class");
+        SaveTuitionBill(department, 50000);
+        var half = SaveStudent("Half", "", "Paid", department, classLevel);
+        var over = SaveStudent("Over", "", "Cutoff", department, classLevel);
+        var full = SaveStudent("Full", "", "Paid", department, classLevel);
+        var none = SaveStudent("Nothing", "", "Paid", department, classLevel);
+        SavePayment(half, 25000, DateTimeOffset.Now);
+        SavePayment(over, 30000, DateTimeOffset.Now);
+        SavePayment(full, 50000, DateTimeOffset.Now);
+
+        var report = ReportService.DebtorsList(classLevel, 50);
+
+        var rows = report.Data!.Rows.Cast<System.Data.DataRow>().ToList();
+        Assert.Equal(new[] { half, none }.Order(), rows.Select(row => (int)row["Id"]).Order());
+        Assert.Equal(Money.Format(25000), rows.Single(row => (int)row["Id"] == half)["Balance"]);
+        Assert.Equal("Total Debtors: 2", report.TotalText);
+    }
+
+    [Fact]
+    public void IncomeReport_CountsPaymentsOfTheDayRangeAndTotalsThem()
+    {
+        var student = SaveStudent("Income", "", "Payer", Unique("Dept"), Unique("Class"));
+        SavePayment(student, 12050, new DateTimeOffset(2003, 2, 10, 12, 0, 0, TimeSpan.Zero));
+        SavePayment(student, 7950, new DateTimeOffset(2003, 2, 11, 12, 0, 0, TimeSpan.Zero));
+        SavePayment(student, 99900, new DateTimeOffset(2003, 2, 12, 12, 0, 0, TimeSpan.Zero));
+
+        var report = ReportService.IncomeReport("Test Income", new DateTime(2003, 2, 10), new DateTime(2003, 2, 11), "Week 1");
+
+        Assert.Equal(2, report.Data!.Rows.Count);
+        Assert.Equal("Total Income: " + Money.Format(20000), report.TotalText);
+        Assert.Equal("2003-02-10 to 2003-02-11 - Week 1", report.Subtitle);
+    }
+
+    [Theory]
+    [InlineData("90", "A+")]
+    [InlineData("89.99", "A")]
+    [InlineData("80", "A")]
+    [InlineData("70", "B+")]
+    [InlineData("60", "B")]
+    [InlineData("50", "C+")]
+    [InlineData("40", "C")]
+    [InlineData("35", "D")]
+    [InlineData("34.99", "E")]
+    public void Grade_ChangesAtEachInclusiveBound(string totalScore, string expected)
+    {
+        Assert.Equal(expected, SbaGradingService.Grade(decimal.Parse(totalScore, System.Globalization.CultureInfo.InvariantCulture)).Grade);
+    }
+
+    [Fact]
+    public void BroadsheetReport_RanksTotalsWithADottedSubjectAndSharesTiedPositions()
+    {
+        var classLevel = Unique("Class");
+        var ama = SaveStudent("Ama", "", "Asante", classLevel, classLevel);
+        var kofi = SaveStudent("Kofi", "", "Badu", classLevel, classLevel);
+        var esi = SaveStudent("Esi", "", "Cobbina", classLevel, classLevel);
+        SaveStudent("Yaw", "", "Dankwa", classLevel, classLevel);
+        SaveSba(classLevel, "R.M.E", (ama, 80, 80), (esi, 60, 60));
+        SaveSba(classLevel, "Mathematics", (ama, 70, 70), (kofi, 90, 90), (esi, 30, 30));
+
+        var report = SbaReportService.BroadsheetReport(classLevel);
+
+        var rows = report.Data!.Rows.Cast<System.Data.DataRow>().ToList();
+        Assert.Equal(["Student Name", "Mathematics", "R.M.E", "Total Score", "Position"],
+            report.Data.Columns.Cast<System.Data.DataColumn>().Select(column => column.ColumnName));
+        Assert.Equal(["Ama Asante", "Esi Cobbina", "Kofi Badu", "Yaw Dankwa"], rows.Select(row => row["Student Name"].ToString()));
+        Assert.Equal(["150", "90", "90", "0"], rows.Select(row => row["Total Score"].ToString()));
+        Assert.Equal(["1st", "2nd", "2nd", "4th"], rows.Select(row => row["Position"].ToString()));
+        Assert.Equal(["80", "60", "", ""], rows.Select(row => row["R.M.E"].ToString()));
+    }
+
+    [Fact]
+    public void GetTerminalReport_GivesSubjectLinesWithPositionsAndTheClassRank()
+    {
+        var classLevel = Unique("Class");
+        var ama = SaveStudent("Ama", "", "Asante", classLevel, classLevel);
+        var kofi = SaveStudent("Kofi", "", "Badu", classLevel, classLevel);
+        SaveSba(classLevel, "O.W.O.P", (ama, 50, 40), (kofi, 90, 90));
+        SaveSba(classLevel, "Science", (ama, 90, 80), (kofi, 60, 60));
+
+        var report = SbaReportService.GetTerminalReport(ama);
+
+        Assert.Equal(2, report.ClassPopulation);
+        Assert.Equal("2nd", report.Position);
+        Assert.Equal(130m, report.TotalScore);
+        Assert.Equal(["O.W.O.P", "Science"], report.Subjects.Select(subject => subject.Subject));
+        Assert.Equal(["2nd", "1st"], report.Subjects.Select(subject => subject.SubjectPositionText));
+        Assert.Equal(["C", "A"], report.Subjects.Select(subject => subject.Grade));
+    }
+
+    [Fact]
+    public void SaveComment_IsReadBackByGetCommentAndOverwrittenOnTheNextSave()
+    {
+        var student = SaveStudent("Comment", "", "Holder", Unique("Dept"), "BASIC ONE");
+        var comment = new SbaReportService.TerminalReportComment
+        {
+            StudentId = student,
+            Conduct = "Good",
+            Attitude = "Eager",
+            Interest = "Football",
+            ClassTeacherRemarks = "Keep it up",
+            PromoteTo = "BASIC TWO"
+        };
+
+        SbaReportService.SaveComment(comment);
+        Assert.Equal("BASIC TWO", SbaReportService.GetComment(student).PromoteTo);
+        comment.PromoteTo = "";
+        comment.Conduct = "Very good";
+        SbaReportService.SaveComment(comment);
+        var stored = SbaReportService.GetComment(student);
+
+        Assert.Equal(("Very good", "Eager", "Football", "Keep it up", ""),
+            (stored.Conduct, stored.Attitude, stored.Interest, stored.ClassTeacherRemarks, stored.PromoteTo));
+        Assert.Equal(DatabaseService.GetAcademicCycle().Year, stored.AcademicYear);
+    }
+}
