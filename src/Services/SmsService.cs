@@ -19,6 +19,7 @@ public static class SmsService
 {
     public const string ApiKeyEnvironmentVariable = "ZENNEBEX_MNOTIFY_API_KEY";
     public const string SenderIdEnvironmentVariable = "ZENNEBEX_MNOTIFY_SENDER_ID";
+    public const string UrlEnvironmentVariable = "ZENNEBEX_MNOTIFY_URL";
     /// <summary>
     /// One shared client serves every send. The 20-second timeout surfaces as the
     /// TaskCanceledException caught in SendSmsAsync, whose message repeats the figure, so change
@@ -77,8 +78,8 @@ public static class SmsService
         };
 
         // The key travels in the query string and is escaped so characters such as '&' or '+'
-        // cannot break the URL.
-        var url = $"https://api.mnotify.com/api/sms/quick?key={Uri.EscapeDataString(apiKey)}";
+        // cannot break the URL. ZENNEBEX_MNOTIFY_URL, when set, replaces the quick-send address.
+        var url = $"{Environment.GetEnvironmentVariable(UrlEnvironmentVariable) ?? "https://api.mnotify.com/api/sms/quick"}?key={Uri.EscapeDataString(apiKey)}";
         var jsonPayload = JsonSerializer.Serialize(request);
 
         try
