@@ -99,7 +99,7 @@ namespace GaldeRio
 
             string selectedDepartment = ((ComboBoxItem)cmbDepartment.SelectedItem).Content.ToString();
             // The department's display text must exactly match a key in SchoolCatalog.Departments.
-            // For example, "JHS" lists that key's classes, and an unmatched name leaves the list
+            // For example, "J.H.S" lists that key's classes, and an unmatched name leaves the list
             // empty.
             if (!SchoolCatalog.Departments.ContainsKey(selectedDepartment)) return;
 
@@ -119,7 +119,7 @@ namespace GaldeRio
                     {
                         // Amounts are stored as whole pesewas and formatted here. For example,
                         // AmountPesewas 12550 becomes 125.5 and shows as "GHS 125.50". Term is
-                        // sorted as text, which puts "Term 1" before "Term 2".
+                        // sorted as text, which puts "First-Term" before "Second-Term".
                         cmd.CommandText = @"
                         SELECT
                             Id,
@@ -168,7 +168,7 @@ namespace GaldeRio
 
             string term = ((ComboBoxItem)cmbTerm.SelectedItem).Content.ToString();
             string category = ((ComboBoxItem)cmbCategory.SelectedItem).Content.ToString();
-            // These defaults are stored for a New Student Bill, so every such bill uses Department
+            // These defaults are stored for a New Entrance Bill, so every such bill uses Department
             // "All", ClassLevel "All" and an empty BillName.
             string department = "All";
             string billType = "Tuition / Main Fee";

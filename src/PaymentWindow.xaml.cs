@@ -53,7 +53,7 @@ public partial class PaymentWindow : Window
 
     private void SelectActiveTerm()
     {
-        // Matches the item text ignoring case, so a stored term "term 2" selects "Term 2". If
+        // Matches the item text ignoring case, so a stored term "second-term" selects "Second-Term". If
         // nothing matches, no term is selected and the figures stay blank until staff pick one.
         foreach (var item in cmbTerm.Items)
         {

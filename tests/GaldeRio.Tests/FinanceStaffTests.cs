@@ -1,0 +1,246 @@
+/*
+ * Tests the finance and staff jobs through the services their windows call: term bills and fee
+ * payments saved with the windows' own SQL, totals and history from FinanceService, payment edits
+ * through PaymentMaintenanceService, the past-record reports and staff payroll. Each test uses its
+ * own early academic year, and the bills it saves are removed afterwards so they never charge
+ * students of other tests.
+ */
+using System.Data;
+using System.Xml.Linq;
+using GaldeRio.Services;
+using Microsoft.Data.Sqlite;
+using Xunit;
+
+namespace GaldeRio.Tests;
+
+public sealed class FinanceStaffTests : IDisposable
+{
+    private static readonly string[] Years = ["1901-1902", "1902-1903", "1903-1904", "1904-1905", "1905-1906"];
+
+    public void Dispose()
+    {
+        using var connection = DatabaseService.OpenConnection();
+        using var command = connection.CreateCommand();
+        command.CommandText = "DELETE FROM TermBills WHERE AcademicYear IN (" + string.Join(",", Years.Select(y => $"'{y}'")) + ")";
+        command.ExecuteNonQuery();
+    }
+
+    [Fact]
+    public void BillingAndPaymentViewsOfferTheNamesTheServicesRead()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "src", "BillingWindow.xaml"))) dir = dir.Parent!;
+        List<string> Items(string file, string combo) => XDocument.Load(Path.Combine(dir.FullName, "src", file))
+            .Descendants().Where(e => e.Name.LocalName == "ComboBox" && (string?)e.Attributes().FirstOrDefault(a => a.Name.LocalName == "Name") == combo)
+            .Descendants().Select(e => (string)e.Attribute("Content")!).ToList();
+
+        string[] terms = ["First-Term", "Second-Term", "Third-Term"];
+        Assert.Equal(terms, Items("BillingWindow.xaml", "cmbTerm"));
+        Assert.Equal(terms, Items("PaymentWindow.xaml", "cmbTerm"));
+        Assert.Equal(["New Entrance Bill", "Existing Student Bill"], Items("BillingWindow.xaml", "cmbCategory"));
+        Assert.Equal(SchoolCatalog.Departments.Keys, Items("BillingWindow.xaml", "cmbDepartment"));
+    }
+
+    [Fact]
+    public void NewEntrantAndExistingStudentAreChargedTheirOwnBills()
+    {
+        const string year = "1901-1902";
+        SaveBill(year, "First-Term", "New Entrance Bill", "All", "Tuition / Main Fee", "All", "", 500_00);
+        SaveBill(year, "First-Term", "Existing Student Bill", "Lower Primary", "Tuition / Main Fee", "All", "Tuition / Main Fee", 300_00);
+        SaveBill(year, "First-Term", "Existing Student Bill", "Lower Primary", "Special Fee", "BASIC ONE", "Books", 50_00);
+        SaveBill(year, "First-Term", "Existing Student Bill", "Lower Primary", "Special Fee", "BASIC TWO", "Books", 70_00);
+        SaveBill(year, "Second-Term", "Existing Student Bill", "Lower Primary", "Tuition / Main Fee", "All", "Tuition / Main Fee", 400_00);
+        int newcomer = AddStudent("New", year, "First-Term", "Lower Primary", "BASIC ONE");
+        int existing = AddStudent("Existing", year, "First-Term", "Lower Primary", "BASIC ONE");
+
+        Assert.Equal(500_00, FinanceService.GetStudentTotals(newcomer, new AcademicCycle(year, "First-Term")).TotalBillPesewas);
+        Assert.Equal(350_00, FinanceService.GetStudentTotals(existing, new AcademicCycle(year, "First-Term")).TotalBillPesewas);
+        Assert.Equal(900_00, FinanceService.GetStudentTotals(newcomer, new AcademicCycle(year, "Second-Term")).TotalBillPesewas);
+    }
+
+    [Fact]
+    public void PaymentLowersBalanceAndShowsInHistoryAndDetails()
+    {
+        const string year = "1902-1903";
+        SaveBill(year, "First-Term", "Existing Student Bill", "J.H.S", "Tuition / Main Fee", "All", "Tuition / Main Fee", 1000_00);
+        int student = AddStudent("Existing", year, "First-Term", "J.H.S", "BASIC 8");
+        var cycle = new AcademicCycle(year, "First-Term");
+
+        SavePayment(student, "School Fees", 400_00, year, "First-Term");
+
+        Assert.Equal(600_00, FinanceService.GetStudentTotals(student, cycle).BalancePesewas);
+        var row = Assert.Single(FinanceService.GetStudentTermHistory(student, cycle));
+        Assert.Equal((1000_00, 400_00, 600_00), (row.BillPesewas, row.PaidPesewas, row.BalancePesewas));
+        var detail = Assert.Single(FinanceService.GetPaymentDetails(student, cycle));
+        Assert.Equal(("School Fees", 400_00), (detail.FeeType, detail.AmountPesewas));
+    }
+
+    [Fact]
+    public void MaintenanceUpdatesAndDeletesPaymentsAndRestoresTheTriggers()
+    {
+        int student = AddStudent("Existing", "1903-1904", "First-Term", "Upper Primary", "BASIC FIVE");
+        long first = SavePayment(student, "School Fees", 100_00, "1903-1904", "First-Term");
+        long second = SavePayment(student, "Other", 20_00, "1903-1904", "First-Term");
+
+        PaymentMaintenanceService.UpdatePayment((int)first, "Other", 250_00, "1903-1904", "Second-Term");
+        PaymentMaintenanceService.DeletePayment((int)second);
+
+        var saved = Assert.Single(PaymentMaintenanceService.GetPayments(student));
+        Assert.Equal(("Other", 250_00, "Second-Term"), (saved.FeeType, saved.AmountPesewas, saved.Term));
+        Assert.Throws<SqliteException>(() => Execute($"UPDATE Payments SET AmountPesewas = 1 WHERE Id = {first}"));
+        Assert.Throws<SqliteException>(() => Execute($"DELETE FROM Payments WHERE Id = {first}"));
+    }
+
+    [Fact]
+    public void PastPaymentClassListAndBillingRecordsShowTheCyclesRows()
+    {
+        const string year = "1904-1905";
+        var cycle = new AcademicCycle(year, "Second-Term");
+        SaveBill(year, "Second-Term", "Existing Student Bill", "Pre-School", "Tuition / Main Fee", "All", "Tuition / Main Fee", 200_00);
+        SaveBill(year, "Second-Term", "Existing Student Bill", "Pre-School", "Special Fee", "CRECHE", "Diapers", 15_00);
+        int enrolled = AddStudent("Existing", year, "First-Term", "Pre-School", "CRECHE");
+        int later = AddStudent("New", year, "Third-Term", "Pre-School", "CRECHE");
+        SavePayment(enrolled, "School Fees", 120_00, year, "Second-Term");
+        SavePayment(later, "School Fees", 99_00, year, "Third-Term");
+
+        var payments = ReportService.PastPaymentRecords(cycle, "CRECHE");
+        Assert.Equal("GHS 120.00", Assert.Single(payments.Data!.AsEnumerable()).Field<string>("Amount"));
+
+        var ids = ReportService.PastClassList(cycle, "CRECHE").Data!.AsEnumerable().Select(r => r.Field<int>("Id")).ToList();
+        Assert.Contains(enrolled, ids);
+        Assert.DoesNotContain(later, ids);
+
+        var bills = ReportService.PastBillingRecords(cycle);
+        Assert.Equal(2, bills.Data.Rows.Count);
+        Assert.Equal("Total Bills: " + Money.Format(215_00), bills.TotalText);
+    }
+
+    [Fact]
+    public void PayrollAppliesAdjustmentsAndShowsInPastStaffAndSalaryRecords()
+    {
+        const string month = "1905-03";
+        int paid = AddStaff(1500_00);
+        int indebted = AddStaff(1000_00);
+        StaffPayrollService.SaveAdjustment(new StaffPayrollAdjustment { StaffId = paid, MonthKey = month, TaxPesewas = 999_00 });
+        StaffPayrollService.SaveAdjustment(new StaffPayrollAdjustment
+        {
+            StaffId = paid, MonthKey = month, TaxPesewas = 50_00, LoanPesewas = 100_00, SanctionPesewas = 50_00,
+            OverTimePesewas = 20_00, RefundPesewas = 10_00, AllowancePesewas = 10_00, BonusPesewas = 10_00
+        });
+        StaffPayrollService.SaveAdjustment(new StaffPayrollAdjustment { StaffId = indebted, MonthKey = month, LoanPesewas = 1300_00 });
+        StaffPayrollService.AssignClasses(paid, "BASIC ONE, BASIC TWO");
+
+        var adjustment = StaffPayrollService.GetAdjustment(paid, month);
+        Assert.Equal((200_00, 50_00), (adjustment.TotalDeductionsPesewas, adjustment.TotalAdditionsPesewas));
+        Assert.Equal(0, StaffPayrollService.GetAdjustment(paid, "1905-04").TotalDeductionsPesewas);
+
+        var results = StaffPayrollService.PaySalaries(month);
+        Assert.Equal(1350_00, results.Single(r => r.StaffId == paid).NetSalaryPesewas);
+        Assert.Equal(0, results.Single(r => r.StaffId == indebted).NetSalaryPesewas);
+
+        var staff = ReportService.PastStaffInformation(new AcademicCycle("1905-1906", "First-Term")).Data!.AsEnumerable();
+        Assert.Equal("BASIC ONE, BASIC TWO", staff.Single(r => r.Field<int>("Id") == paid).Field<string>("Assigned Classes"));
+
+        var byMonth = ReportService.PastSalaryPaidRecords(new AcademicCycle("1905-1906", "First-Term"), false, month);
+        Assert.Contains(byMonth.Data!.AsEnumerable(), r => r.Field<string>("Net Salary") == Money.Format(1350_00));
+
+        var thisTerm = new AcademicCycle("1905-1906", "Second-Term");
+        var prefix = DatabaseService.GetTermSettingPrefix(thisTerm);
+        DatabaseService.SaveSetting(prefix + "StartDate", DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"));
+        DatabaseService.SaveSetting(prefix + "EndDate", DateTime.Today.AddDays(1).ToString("yyyy-MM-dd"));
+        var pastTerm = new AcademicCycle("1905-1906", "Third-Term");
+        DatabaseService.SaveSetting(DatabaseService.GetTermSettingPrefix(pastTerm) + "StartDate", "1906-01-01");
+        DatabaseService.SaveSetting(DatabaseService.GetTermSettingPrefix(pastTerm) + "EndDate", "1906-03-31");
+        Assert.Contains(ReportService.PastSalaryPaidRecords(thisTerm, true, "").Data!.AsEnumerable(), r => r.Field<string>("Month") == month);
+        Assert.DoesNotContain(ReportService.PastSalaryPaidRecords(pastTerm, true, "").Data!.AsEnumerable(), r => r.Field<string>("Month") == month);
+    }
+
+    /// <summary>BillingWindow.btnSaveBill_Click's upsert.</summary>
+    private static void SaveBill(string year, string term, string category, string department, string billType, string classLevel, string billName, long amountPesewas)
+    {
+        using var connection = DatabaseService.OpenConnection();
+        using var cmd = connection.CreateCommand();
+        cmd.CommandText = @"
+                        INSERT INTO TermBills (AcademicYear, Term, Category, Department, BillType, ClassLevel, BillName, Amount, AmountPesewas)
+                        VALUES (@year, @term, @category, @department, @billType, @classLevel, @billName, @legacyAmount, @amountPesewas)
+                        ON CONFLICT(AcademicYear, Term, Category, Department, BillType, ClassLevel, BillName)
+                        DO UPDATE SET
+                            Amount = excluded.Amount,
+                            AmountPesewas = excluded.AmountPesewas";
+        cmd.Parameters.AddWithValue("@year", year);
+        cmd.Parameters.AddWithValue("@term", term);
+        cmd.Parameters.AddWithValue("@category", category);
+        cmd.Parameters.AddWithValue("@department", department);
+        cmd.Parameters.AddWithValue("@billType", billType);
+        cmd.Parameters.AddWithValue("@classLevel", classLevel);
+        cmd.Parameters.AddWithValue("@billName", billName);
+        cmd.Parameters.AddWithValue("@legacyAmount", Money.ToDecimal(amountPesewas));
+        cmd.Parameters.AddWithValue("@amountPesewas", amountPesewas);
+        cmd.ExecuteNonQuery();
+    }
+
+    /// <summary>PaymentWindow.SavePayment's insert; returns the receipt number.</summary>
+    private static long SavePayment(int studentId, string feeType, long amountPesewas, string year, string term)
+    {
+        using var connection = DatabaseService.OpenConnection();
+        using var cmd = connection.CreateCommand();
+        cmd.CommandText = @"
+                    INSERT INTO Payments (StudentId, FeeType, Amount, AmountPesewas, PaymentDate, Term, AcademicYear)
+                    VALUES (@studentId, @feeType, @legacyAmount, @amountPesewas, @paymentDate, @term, @year);
+                    SELECT last_insert_rowid();";
+        cmd.Parameters.AddWithValue("@studentId", studentId);
+        cmd.Parameters.AddWithValue("@feeType", feeType);
+        cmd.Parameters.AddWithValue("@legacyAmount", Money.ToDecimal(amountPesewas));
+        cmd.Parameters.AddWithValue("@amountPesewas", amountPesewas);
+        cmd.Parameters.AddWithValue("@paymentDate", DateTimeOffset.Now.ToString("O"));
+        cmd.Parameters.AddWithValue("@term", term);
+        cmd.Parameters.AddWithValue("@year", year);
+        return Convert.ToInt64(cmd.ExecuteScalar());
+    }
+
+    /// <summary>RegistrationWindow's insert, with the enrollment cycle given.</summary>
+    private static int AddStudent(string group, string year, string term, string department, string classLevel)
+    {
+        using var connection = DatabaseService.OpenConnection();
+        using var cmd = connection.CreateCommand();
+        cmd.CommandText = @"
+                    INSERT INTO Students
+                        (FirstName, LastName, DOB, Gender, StudentGroup, EntryGroup, EnrollmentAcademicYear, EnrollmentTerm, Age, Department, ClassLevel, Address, FatherName, FatherPhone, MotherName, MotherPhone)
+                    VALUES
+                        ('Ama', @last, '2015-01-01', 'Female', @group, @group, @year, @term, 10, @dept, @class, 'Accra', 'Kofi', '0240000000', 'Esi', '0240000001');
+                    SELECT last_insert_rowid();";
+        cmd.Parameters.AddWithValue("@last", "Finance" + Guid.NewGuid().ToString("N")[..8]);
+        cmd.Parameters.AddWithValue("@group", group);
+        cmd.Parameters.AddWithValue("@year", year);
+        cmd.Parameters.AddWithValue("@term", term);
+        cmd.Parameters.AddWithValue("@dept", department);
+        cmd.Parameters.AddWithValue("@class", classLevel);
+        return Convert.ToInt32(cmd.ExecuteScalar());
+    }
+
+    /// <summary>StaffWindow.btnSaveStaff_Click's insert.</summary>
+    private static int AddStaff(long salaryPesewas)
+    {
+        using var connection = DatabaseService.OpenConnection();
+        using var cmd = connection.CreateCommand();
+        cmd.CommandText = @"
+                        INSERT INTO Staff
+                            (FirstName, LastName, Phone, Category, Section, Subjects, BaseSalary, BaseSalaryPesewas, HireDate)
+                        VALUES
+                            ('Yaw', @last, '0200000000', 'Non-Teaching Staff', 'Store', NULL, @legacySalary, @salaryPesewas, @hireDate);
+                        SELECT last_insert_rowid();";
+        cmd.Parameters.AddWithValue("@last", "Staff" + Guid.NewGuid().ToString("N")[..8]);
+        cmd.Parameters.AddWithValue("@legacySalary", Money.ToDecimal(salaryPesewas));
+        cmd.Parameters.AddWithValue("@salaryPesewas", salaryPesewas);
+        cmd.Parameters.AddWithValue("@hireDate", DateTime.Today.ToString("yyyy-MM-dd"));
+        return Convert.ToInt32(cmd.ExecuteScalar());
+    }
+
+    private static void Execute(string sql)
+    {
+        using var connection = DatabaseService.OpenConnection();
+        using var cmd = connection.CreateCommand();
+        cmd.CommandText = sql;
+        cmd.ExecuteNonQuery();
+    }
+}
