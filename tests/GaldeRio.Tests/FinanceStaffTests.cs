@@ -21,8 +21,13 @@ public sealed class FinanceStaffTests : IDisposable
     {
         using var connection = DatabaseService.OpenConnection();
         using var command = connection.CreateCommand();
-        command.CommandText = "DELETE FROM TermBills WHERE AcademicYear IN (" + string.Join(",", Years.Select(y => $"'{y}'")) + ")";
-        command.ExecuteNonQuery();
+        command.CommandText = "DELETE FROM TermBills WHERE AcademicYear = @year";
+        var year = command.Parameters.Add("@year", SqliteType.Text);
+        foreach (var value in Years)
+        {
+            year.Value = value;
+            command.ExecuteNonQuery();
+        }
     }
 
     [Fact]
