@@ -1,7 +1,7 @@
 /*
  * Stands in for the mNotify quick-send endpoint (POST /api/sms/quick?key=KEY) that SmsService posts
  * to. Start it with the one API key it accepts and the log file it records to:
- *   dotnet run --project stubs/SmsGateway -- --urls http://127.0.0.1:5058 --api-key KEY --log-file sms.log
+ *   dotnet run --project stubs/SmsGateway -- --urls http://127.0.0.1:5059 --api-key KEY --log-file sms.log
  * A wrong key or a request without recipients gets an error body (status, code, message); otherwise
  * each recipient's message is appended to the log as one JSON line (time, recipient, sender,
  * message) and the reply reports success with a summary computed from the request.
