@@ -10,6 +10,7 @@
  * resets afterwards.
  */
 using GaldeRio.Services;
+using static GaldeRio.Services.StudentRegistrationRules;
 using Microsoft.Data.Sqlite;
 using System.Windows;
 
@@ -221,8 +222,8 @@ public partial class RegistrationWindow : Window
 
         // Short-circuiting means the mother's number is only formatted when the father's
         // succeeded; fatherPhone is later used by the duplicate check in its formatted form.
-        if (!TryFormatInternationalPhone(cmbFatherCountry, txtFatherPhone, out string fatherPhone) ||
-            !TryFormatInternationalPhone(cmbMotherCountry, txtMotherPhone, out string motherPhone))
+        if (!TryFormatInternationalPhone(cmbFatherCountry.SelectedItem?.ToString(), txtFatherPhone.Text, out string fatherPhone) ||
+            !TryFormatInternationalPhone(cmbMotherCountry.SelectedItem?.ToString(), txtMotherPhone.Text, out string motherPhone))
         {
             MessageBox.Show(
                 "Please enter valid parent phone numbers.",
@@ -364,7 +365,7 @@ public partial class RegistrationWindow : Window
     }
     
     /// <summary>
-    /// Opens the CSV import window.
+    /// Opens the Excel (.xlsx) student import window.
     /// </summary>
     private void btnImportStudents_Click(object sender, RoutedEventArgs e)
     {
@@ -375,23 +376,6 @@ public partial class RegistrationWindow : Window
     };
 
         importWindow.ShowDialog();
-    }
-
-    /// <summary>
-    /// Calculates age from date of birth.
-    /// </summary>
-    private static int CalculateAge(DateTime birthDate)
-    {
-        // Example: for a pupil born in June and checked in March fifteen years later, the year
-        // difference is 15, but today.AddYears(-15) falls in March of the birth year, before the
-        // birthday, so 14 is returned. On or after the birthday the 15 stands.
-        DateTime today = DateTime.Today;
-        int age = today.Year - birthDate.Year;
-
-        if (birthDate.Date > today.AddYears(-age))
-            age--;
-
-        return age;
     }
 
     /// <summary>
@@ -544,48 +528,6 @@ public partial class RegistrationWindow : Window
     }
 
     /// <summary>
-    /// Builds a plus sign, the code and the digits from the selected country and the typed number,
-    /// returning false for no country, a blank box, or fewer than seven digits after cleaning. Only
-    /// Ghana drops a leading zero: for +44 (UK), the input 020 1234 keeps its zero and gives
-    /// +440201234.
-    /// </summary>
-    private static bool TryFormatInternationalPhone(System.Windows.Controls.ComboBox countryComboBox, System.Windows.Controls.TextBox phoneTextBox, out string formattedPhone)
-    {
-        formattedPhone = "";
-
-        if (countryComboBox.SelectedItem == null || string.IsNullOrWhiteSpace(phoneTextBox.Text))
-        {
-            return false;
-        }
-
-        string selectedCountry = countryComboBox.SelectedItem.ToString()!;
-
-        string countryCode = selectedCountry.Split(' ')[0].TrimStart('+');
-
-        // Remove spaces, dashes, brackets (keep digits only)
-        string localNumber = new string(phoneTextBox.Text.Where(char.IsDigit).ToArray());
-
-        // Remove leading zero for Ghana
-        // Example: 0241234567 -> 241234567
-        if (selectedCountry.Contains("Ghana", StringComparison.OrdinalIgnoreCase) &&
-            localNumber.StartsWith("0", StringComparison.Ordinal))
-        {
-            localNumber = localNumber.Substring(1);
-        }
-
-        // The length check runs after the Ghana zero is removed, so 0123456 (seven digits) becomes
-        // six and is rejected.
-        if (localNumber.Length < 7)
-        {
-            return false;
-        }
-
-        formattedPhone = "+" + countryCode + localNumber;
-
-        return true;
-    }
-
-    /// <summary>
     /// The order of these checks fixes the order of the saved text; ticking Skin and Food saves
     /// "Food allergies, Skin allergies".
     /// </summary>
@@ -615,79 +557,6 @@ public partial class RegistrationWindow : Window
             selectedConditions.Add("Other");
 
         return selectedConditions;
-    }
-
-    /// <summary>
-    /// Binds the fifteen parameters shared by INSERT and UPDATE, so both statements use identical
-    /// names; each caller adds its own extra parameters after this.
-    /// </summary>
-    private static void AddStudentParameters(
-        SqliteCommand command,
-        string firstName,
-        string middleName,
-        string lastName,
-        string dob,
-        string gender,
-        string group,
-        int age,
-        string department,
-        string classLevel,
-        string address,
-        string fatherName,
-        string fatherPhone,
-        string motherName,
-        string motherPhone,
-        string specialConditions)
-    {
-        command.Parameters.AddWithValue("@first", firstName);
-        command.Parameters.AddWithValue("@middle", string.IsNullOrWhiteSpace(middleName) ? DBNull.Value : middleName);
-        command.Parameters.AddWithValue("@last", lastName);
-        command.Parameters.AddWithValue("@dob", dob);
-        command.Parameters.AddWithValue("@gender", gender);
-        command.Parameters.AddWithValue("@group", group);
-        command.Parameters.AddWithValue("@age", age);
-        command.Parameters.AddWithValue("@dept", department);
-        command.Parameters.AddWithValue("@class", classLevel);
-        command.Parameters.AddWithValue("@address", address);
-        command.Parameters.AddWithValue("@fatherName", fatherName);
-        command.Parameters.AddWithValue("@fatherPhone", fatherPhone);
-        command.Parameters.AddWithValue("@motherName", motherName);
-        command.Parameters.AddWithValue("@motherPhone", motherPhone);
-        command.Parameters.AddWithValue("@conditions", specialConditions);
-    }
-
-    /// <summary>
-    /// Counts other rows with the same first and last name (folded by SQLite's lower(), which folds
-    /// only ASCII letters), the same DOB text and the same formatted father's phone. All four must
-    /// match; mother's phone, class and the rest play no part.
-    /// </summary>
-    private static bool StudentAlreadyExists(
-        SqliteConnection connection,
-        string firstName,
-        string lastName,
-        string dob,
-        string fatherPhone,
-        int excludedStudentId)
-    {
-        using SqliteCommand command = connection.CreateCommand();
-
-        command.CommandText = @"
-                    SELECT COUNT(*)
-                    FROM Students
-                    WHERE lower(FirstName) = lower(@first)
-                      AND lower(LastName) = lower(@last)
-                      AND DOB = @dob
-                      AND FatherPhone = @fatherPhone
-                      AND Id <> @excludedId";
-
-        command.Parameters.AddWithValue("@first", firstName);
-        command.Parameters.AddWithValue("@last", lastName);
-        command.Parameters.AddWithValue("@dob", dob);
-        command.Parameters.AddWithValue("@fatherPhone", fatherPhone);
-        command.Parameters.AddWithValue("@excludedId", excludedStudentId);
-
-        // SQLite returns COUNT(*) as a 64-bit integer, hence Convert.ToInt64.
-        return Convert.ToInt64(command.ExecuteScalar()) > 0;
     }
 
     /// <summary>
