@@ -50,13 +50,13 @@ public sealed class FinanceStaffTests : IDisposable
     public void NewEntrantAndExistingStudentAreChargedTheirOwnBills()
     {
         const string year = "1901-1902";
-        SaveBill(year, "First-Term", "New Entrance Bill", "All", "Tuition / Main Fee", "All", "", 500_00);
-        SaveBill(year, "First-Term", "Existing Student Bill", "Lower Primary", "Tuition / Main Fee", "All", "Tuition / Main Fee", 300_00);
-        SaveBill(year, "First-Term", "Existing Student Bill", "Lower Primary", "Special Fee", "BASIC ONE", "Books", 50_00);
-        SaveBill(year, "First-Term", "Existing Student Bill", "Lower Primary", "Special Fee", "BASIC TWO", "Books", 70_00);
-        SaveBill(year, "Second-Term", "Existing Student Bill", "Lower Primary", "Tuition / Main Fee", "All", "Tuition / Main Fee", 400_00);
-        int newcomer = AddStudent("New", year, "First-Term", "Lower Primary", "BASIC ONE");
-        int existing = AddStudent("Existing", year, "First-Term", "Lower Primary", "BASIC ONE");
+        WindowRows.SaveBill(year, "First-Term", "All", 500_00, "New Entrance Bill", billName: "");
+        WindowRows.SaveBill(year, "First-Term", "Lower Primary", 300_00);
+        WindowRows.SaveBill(year, "First-Term", "Lower Primary", 50_00, billType: "Special Fee", classLevel: "BASIC ONE", billName: "Books");
+        WindowRows.SaveBill(year, "First-Term", "Lower Primary", 70_00, billType: "Special Fee", classLevel: "BASIC TWO", billName: "Books");
+        WindowRows.SaveBill(year, "Second-Term", "Lower Primary", 400_00);
+        int newcomer = WindowRows.SaveStudent("Ama", "Finance", "Lower Primary", "BASIC ONE", "New", year, "First-Term");
+        int existing = WindowRows.SaveStudent("Ama", "Finance", "Lower Primary", "BASIC ONE", "Existing", year, "First-Term");
 
         Assert.Equal(500_00, FinanceService.GetStudentTotals(newcomer, new AcademicCycle(year, "First-Term")).TotalBillPesewas);
         Assert.Equal(350_00, FinanceService.GetStudentTotals(existing, new AcademicCycle(year, "First-Term")).TotalBillPesewas);
@@ -67,11 +67,11 @@ public sealed class FinanceStaffTests : IDisposable
     public void PaymentLowersBalanceAndShowsInHistoryAndDetails()
     {
         const string year = "1902-1903";
-        SaveBill(year, "First-Term", "Existing Student Bill", "J.H.S", "Tuition / Main Fee", "All", "Tuition / Main Fee", 1000_00);
-        int student = AddStudent("Existing", year, "First-Term", "J.H.S", "BASIC 8");
+        WindowRows.SaveBill(year, "First-Term", "J.H.S", 1000_00);
+        int student = WindowRows.SaveStudent("Ama", "Finance", "J.H.S", "BASIC 8", "Existing", year, "First-Term");
         var cycle = new AcademicCycle(year, "First-Term");
 
-        SavePayment(student, "School Fees", 400_00, year, "First-Term");
+        WindowRows.SavePayment(student, 400_00, year, "First-Term");
 
         Assert.Equal(600_00, FinanceService.GetStudentTotals(student, cycle).BalancePesewas);
         var row = Assert.Single(FinanceService.GetStudentTermHistory(student, cycle));
@@ -83,9 +83,9 @@ public sealed class FinanceStaffTests : IDisposable
     [Fact]
     public void MaintenanceUpdatesAndDeletesPaymentsAndRestoresTheTriggers()
     {
-        int student = AddStudent("Existing", "1903-1904", "First-Term", "Upper Primary", "BASIC FIVE");
-        long first = SavePayment(student, "School Fees", 100_00, "1903-1904", "First-Term");
-        long second = SavePayment(student, "Other", 20_00, "1903-1904", "First-Term");
+        int student = WindowRows.SaveStudent("Ama", "Finance", "Upper Primary", "BASIC FIVE", "Existing", "1903-1904", "First-Term");
+        long first = WindowRows.SavePayment(student, 100_00, "1903-1904", "First-Term");
+        long second = WindowRows.SavePayment(student, 20_00, "1903-1904", "First-Term", "Other");
 
         PaymentMaintenanceService.UpdatePayment((int)first, "Other", 250_00, "1903-1904", "Second-Term");
         PaymentMaintenanceService.DeletePayment((int)second);
@@ -101,12 +101,12 @@ public sealed class FinanceStaffTests : IDisposable
     {
         const string year = "1904-1905";
         var cycle = new AcademicCycle(year, "Second-Term");
-        SaveBill(year, "Second-Term", "Existing Student Bill", "Pre-School", "Tuition / Main Fee", "All", "Tuition / Main Fee", 200_00);
-        SaveBill(year, "Second-Term", "Existing Student Bill", "Pre-School", "Special Fee", "CRECHE", "Diapers", 15_00);
-        int enrolled = AddStudent("Existing", year, "First-Term", "Pre-School", "CRECHE");
-        int later = AddStudent("New", year, "Third-Term", "Pre-School", "CRECHE");
-        SavePayment(enrolled, "School Fees", 120_00, year, "Second-Term");
-        SavePayment(later, "School Fees", 99_00, year, "Third-Term");
+        WindowRows.SaveBill(year, "Second-Term", "Pre-School", 200_00);
+        WindowRows.SaveBill(year, "Second-Term", "Pre-School", 15_00, billType: "Special Fee", classLevel: "CRECHE", billName: "Diapers");
+        int enrolled = WindowRows.SaveStudent("Ama", "Finance", "Pre-School", "CRECHE", "Existing", year, "First-Term");
+        int later = WindowRows.SaveStudent("Ama", "Finance", "Pre-School", "CRECHE", "New", year, "Third-Term");
+        WindowRows.SavePayment(enrolled, 120_00, year, "Second-Term");
+        WindowRows.SavePayment(later, 99_00, year, "Third-Term");
 
         var payments = ReportService.PastPaymentRecords(cycle, "CRECHE");
         Assert.Equal("GHS 120.00", Assert.Single(payments.Data!.AsEnumerable()).Field<string>("Amount"));
@@ -158,69 +158,6 @@ public sealed class FinanceStaffTests : IDisposable
         DatabaseService.SaveSetting(DatabaseService.GetTermSettingPrefix(pastTerm) + "EndDate", "1906-03-31");
         Assert.Contains(ReportService.PastSalaryPaidRecords(thisTerm, true, "").Data!.AsEnumerable(), r => r.Field<string>("Month") == month);
         Assert.DoesNotContain(ReportService.PastSalaryPaidRecords(pastTerm, true, "").Data!.AsEnumerable(), r => r.Field<string>("Month") == month);
-    }
-
-    /// <summary>BillingWindow.btnSaveBill_Click's upsert.</summary>
-    private static void SaveBill(string year, string term, string category, string department, string billType, string classLevel, string billName, long amountPesewas)
-    {
-        using var connection = DatabaseService.OpenConnection();
-        using var cmd = connection.CreateCommand();
-        cmd.CommandText = @"
-                        INSERT INTO TermBills (AcademicYear, Term, Category, Department, BillType, ClassLevel, BillName, Amount, AmountPesewas)
-                        VALUES (@year, @term, @category, @department, @billType, @classLevel, @billName, @legacyAmount, @amountPesewas)
-                        ON CONFLICT(AcademicYear, Term, Category, Department, BillType, ClassLevel, BillName)
-                        DO UPDATE SET
-                            Amount = excluded.Amount,
-                            AmountPesewas = excluded.AmountPesewas";
-        cmd.Parameters.AddWithValue("@year", year);
-        cmd.Parameters.AddWithValue("@term", term);
-        cmd.Parameters.AddWithValue("@category", category);
-        cmd.Parameters.AddWithValue("@department", department);
-        cmd.Parameters.AddWithValue("@billType", billType);
-        cmd.Parameters.AddWithValue("@classLevel", classLevel);
-        cmd.Parameters.AddWithValue("@billName", billName);
-        cmd.Parameters.AddWithValue("@legacyAmount", Money.ToDecimal(amountPesewas));
-        cmd.Parameters.AddWithValue("@amountPesewas", amountPesewas);
-        cmd.ExecuteNonQuery();
-    }
-
-    /// <summary>PaymentWindow.SavePayment's insert; returns the receipt number.</summary>
-    private static long SavePayment(int studentId, string feeType, long amountPesewas, string year, string term)
-    {
-        using var connection = DatabaseService.OpenConnection();
-        using var cmd = connection.CreateCommand();
-        cmd.CommandText = @"
-                    INSERT INTO Payments (StudentId, FeeType, Amount, AmountPesewas, PaymentDate, Term, AcademicYear)
-                    VALUES (@studentId, @feeType, @legacyAmount, @amountPesewas, @paymentDate, @term, @year);
-                    SELECT last_insert_rowid();";
-        cmd.Parameters.AddWithValue("@studentId", studentId);
-        cmd.Parameters.AddWithValue("@feeType", feeType);
-        cmd.Parameters.AddWithValue("@legacyAmount", Money.ToDecimal(amountPesewas));
-        cmd.Parameters.AddWithValue("@amountPesewas", amountPesewas);
-        cmd.Parameters.AddWithValue("@paymentDate", DateTimeOffset.Now.ToString("O"));
-        cmd.Parameters.AddWithValue("@term", term);
-        cmd.Parameters.AddWithValue("@year", year);
-        return Convert.ToInt64(cmd.ExecuteScalar());
-    }
-
-    /// <summary>RegistrationWindow's insert, with the enrollment cycle given.</summary>
-    private static int AddStudent(string group, string year, string term, string department, string classLevel)
-    {
-        using var connection = DatabaseService.OpenConnection();
-        using var cmd = connection.CreateCommand();
-        cmd.CommandText = @"
-                    INSERT INTO Students
-                        (FirstName, LastName, DOB, Gender, StudentGroup, EntryGroup, EnrollmentAcademicYear, EnrollmentTerm, Age, Department, ClassLevel, Address, FatherName, FatherPhone, MotherName, MotherPhone)
-                    VALUES
-                        ('Ama', @last, '2015-01-01', 'Female', @group, @group, @year, @term, 10, @dept, @class, 'Accra', 'Kofi', '0240000000', 'Esi', '0240000001');
-                    SELECT last_insert_rowid();";
-        cmd.Parameters.AddWithValue("@last", "Finance" + Guid.NewGuid().ToString("N")[..8]);
-        cmd.Parameters.AddWithValue("@group", group);
-        cmd.Parameters.AddWithValue("@year", year);
-        cmd.Parameters.AddWithValue("@term", term);
-        cmd.Parameters.AddWithValue("@dept", department);
-        cmd.Parameters.AddWithValue("@class", classLevel);
-        return Convert.ToInt32(cmd.ExecuteScalar());
     }
 
     /// <summary>StaffWindow.btnSaveStaff_Click's insert.</summary>

@@ -13,66 +13,6 @@ public class ReportTests
 {
     private static string Unique(string prefix) => prefix + " " + Guid.NewGuid().ToString("N")[..8];
 
-    /// <summary>RegistrationWindow's INSERT for a new registration.</summary>
-    private static int SaveStudent(string first, string middle, string last, string department, string classLevel)
-    {
-        var cycle = DatabaseService.GetAcademicCycle();
-        using var connection = DatabaseService.OpenConnection();
-        using var command = connection.CreateCommand();
-        command.CommandText = """
-            INSERT INTO Students
-                (FirstName, MiddleName, LastName, DOB, Gender, StudentGroup, EntryGroup, EnrollmentAcademicYear, EnrollmentTerm, Age, Department, ClassLevel, Address, FatherName, FatherPhone, MotherName, MotherPhone, SpecialConditions)
-            VALUES
-                (@first, @middle, @last, '2015-01-01', 'Female', 'Existing', 'Existing', @year, @term, 10, @dept, @class, 'Accra', 'Father', '+233200000001', 'Mother', '+233200000002', '');
-            SELECT last_insert_rowid();
-            """;
-        command.Parameters.AddWithValue("@first", first);
-        command.Parameters.AddWithValue("@middle", string.IsNullOrWhiteSpace(middle) ? DBNull.Value : middle);
-        command.Parameters.AddWithValue("@last", last);
-        command.Parameters.AddWithValue("@year", cycle.Year);
-        command.Parameters.AddWithValue("@term", cycle.Term);
-        command.Parameters.AddWithValue("@dept", department);
-        command.Parameters.AddWithValue("@class", classLevel);
-        return Convert.ToInt32(command.ExecuteScalar());
-    }
-
-    /// <summary>BillingWindow's INSERT for an Existing Student Bill of type Tuition / Main Fee.</summary>
-    private static void SaveTuitionBill(string department, long amountPesewas)
-    {
-        var cycle = DatabaseService.GetAcademicCycle();
-        using var connection = DatabaseService.OpenConnection();
-        using var command = connection.CreateCommand();
-        command.CommandText = """
-            INSERT INTO TermBills (AcademicYear, Term, Category, Department, BillType, ClassLevel, BillName, Amount, AmountPesewas)
-            VALUES (@year, @term, 'Existing Student Bill', @department, 'Tuition / Main Fee', 'All', 'Tuition / Main Fee', @legacyAmount, @amountPesewas)
-            """;
-        command.Parameters.AddWithValue("@year", cycle.Year);
-        command.Parameters.AddWithValue("@term", cycle.Term);
-        command.Parameters.AddWithValue("@department", department);
-        command.Parameters.AddWithValue("@legacyAmount", Money.ToDecimal(amountPesewas));
-        command.Parameters.AddWithValue("@amountPesewas", amountPesewas);
-        command.ExecuteNonQuery();
-    }
-
-    /// <summary>PaymentWindow.SavePayment.</summary>
-    private static void SavePayment(int studentId, long amountPesewas, DateTimeOffset paymentDate)
-    {
-        var cycle = DatabaseService.GetAcademicCycle();
-        using var connection = DatabaseService.OpenConnection();
-        using var command = connection.CreateCommand();
-        command.CommandText = """
-            INSERT INTO Payments (StudentId, FeeType, Amount, AmountPesewas, PaymentDate, Term, AcademicYear)
-            VALUES (@studentId, 'School Fees', @legacyAmount, @amountPesewas, @paymentDate, @term, @year)
-            """;
-        command.Parameters.AddWithValue("@studentId", studentId);
-        command.Parameters.AddWithValue("@legacyAmount", Money.ToDecimal(amountPesewas));
-        command.Parameters.AddWithValue("@amountPesewas", amountPesewas);
-        command.Parameters.AddWithValue("@paymentDate", paymentDate.ToString("O"));
-        command.Parameters.AddWithValue("@term", cycle.Term);
-        command.Parameters.AddWithValue("@year", cycle.Year);
-        command.ExecuteNonQuery();
-    }
-
     /// <summary>
     /// SbaWindow.btnSave_Click for one class and subject: scores as SbaRow.Recalculate computes
     /// them (marks given as sub-total and exam mark) and competition-ranked subject positions.
@@ -116,9 +56,9 @@ public class ReportTests
         var department = Unique("Dept");
         var classA = Unique("Class");
         var classB = Unique("Class");
-        var ama = SaveStudent("Ama", "  ", "Mensah", department, classA);
-        var kofi = SaveStudent("Kofi", "Yaw", "Boateng", department, classA);
-        var esi = SaveStudent("Esi", "", "Owusu", department, classB);
+        var ama = WindowRows.SaveStudent("Ama", "Mensah", department, classA, middle: "  ");
+        var kofi = WindowRows.SaveStudent("Kofi", "Boateng", department, classA, middle: "Yaw");
+        var esi = WindowRows.SaveStudent("Esi", "Owusu", department, classB);
 
         var all = ReportService.StudentList();
         var byDepartment = ReportService.StudentList(department: department);
@@ -139,14 +79,15 @@ public class ReportTests
     {
         var department = Unique("Dept");
         var classLevel = Unique("Class");
-        SaveTuitionBill(department, 50000);
-        var half = SaveStudent("Half", "", "Paid", department, classLevel);
-        var over = SaveStudent("Over", "", "Cutoff", department, classLevel);
-        var full = SaveStudent("Full", "", "Paid", department, classLevel);
-        var none = SaveStudent("Nothing", "", "Paid", department, classLevel);
-        SavePayment(half, 25000, DateTimeOffset.Now);
-        SavePayment(over, 30000, DateTimeOffset.Now);
-        SavePayment(full, 50000, DateTimeOffset.Now);
+        var cycle = DatabaseService.GetAcademicCycle();
+        WindowRows.SaveBill(cycle.Year, cycle.Term, department, 50000);
+        var half = WindowRows.SaveStudent("Half", "Paid", department, classLevel);
+        var over = WindowRows.SaveStudent("Over", "Cutoff", department, classLevel);
+        var full = WindowRows.SaveStudent("Full", "Paid", department, classLevel);
+        var none = WindowRows.SaveStudent("Nothing", "Paid", department, classLevel);
+        WindowRows.SavePayment(half, 25000);
+        WindowRows.SavePayment(over, 30000);
+        WindowRows.SavePayment(full, 50000);
 
         var report = ReportService.DebtorsList(classLevel, 50);
 
@@ -159,10 +100,10 @@ public class ReportTests
     [Fact]
     public void IncomeReport_CountsPaymentsOfTheDayRangeAndTotalsThem()
     {
-        var student = SaveStudent("Income", "", "Payer", Unique("Dept"), Unique("Class"));
-        SavePayment(student, 12050, new DateTimeOffset(2003, 2, 10, 12, 0, 0, TimeSpan.Zero));
-        SavePayment(student, 7950, new DateTimeOffset(2003, 2, 11, 12, 0, 0, TimeSpan.Zero));
-        SavePayment(student, 99900, new DateTimeOffset(2003, 2, 12, 12, 0, 0, TimeSpan.Zero));
+        var student = WindowRows.SaveStudent("Income", "Payer", Unique("Dept"), Unique("Class"));
+        WindowRows.SavePayment(student, 12050, paymentDate: new DateTimeOffset(2003, 2, 10, 12, 0, 0, TimeSpan.Zero));
+        WindowRows.SavePayment(student, 7950, paymentDate: new DateTimeOffset(2003, 2, 11, 12, 0, 0, TimeSpan.Zero));
+        WindowRows.SavePayment(student, 99900, paymentDate: new DateTimeOffset(2003, 2, 12, 12, 0, 0, TimeSpan.Zero));
 
         var report = ReportService.IncomeReport("Test Income", new DateTime(2003, 2, 10), new DateTime(2003, 2, 11), "Week 1");
 
@@ -190,10 +131,10 @@ public class ReportTests
     public void BroadsheetReport_RanksTotalsWithADottedSubjectAndSharesTiedPositions()
     {
         var classLevel = Unique("Class");
-        var ama = SaveStudent("Ama", "", "Asante", classLevel, classLevel);
-        var kofi = SaveStudent("Kofi", "", "Badu", classLevel, classLevel);
-        var esi = SaveStudent("Esi", "", "Cobbina", classLevel, classLevel);
-        SaveStudent("Yaw", "", "Dankwa", classLevel, classLevel);
+        var ama = WindowRows.SaveStudent("Ama", "Asante", classLevel, classLevel);
+        var kofi = WindowRows.SaveStudent("Kofi", "Badu", classLevel, classLevel);
+        var esi = WindowRows.SaveStudent("Esi", "Cobbina", classLevel, classLevel);
+        WindowRows.SaveStudent("Yaw", "Dankwa", classLevel, classLevel);
         SaveSba(classLevel, "R.M.E", (ama, 80, 80), (esi, 60, 60));
         SaveSba(classLevel, "Mathematics", (ama, 70, 70), (kofi, 90, 90), (esi, 30, 30));
 
@@ -212,8 +153,8 @@ public class ReportTests
     public void GetTerminalReport_GivesSubjectLinesWithPositionsAndTheClassRank()
     {
         var classLevel = Unique("Class");
-        var ama = SaveStudent("Ama", "", "Asante", classLevel, classLevel);
-        var kofi = SaveStudent("Kofi", "", "Badu", classLevel, classLevel);
+        var ama = WindowRows.SaveStudent("Ama", "Asante", classLevel, classLevel);
+        var kofi = WindowRows.SaveStudent("Kofi", "Badu", classLevel, classLevel);
         SaveSba(classLevel, "O.W.O.P", (ama, 50, 40), (kofi, 90, 90));
         SaveSba(classLevel, "Science", (ama, 90, 80), (kofi, 60, 60));
 
@@ -230,7 +171,7 @@ public class ReportTests
     [Fact]
     public void SaveComment_IsReadBackByGetCommentAndOverwrittenOnTheNextSave()
     {
-        var student = SaveStudent("Comment", "", "Holder", Unique("Dept"), "BASIC ONE");
+        var student = WindowRows.SaveStudent("Comment", "Holder", Unique("Dept"), "BASIC ONE");
         var comment = new SbaReportService.TerminalReportComment
         {
             StudentId = student,

@@ -67,54 +67,13 @@ public class StartupTests
         var department = "Dept-" + Guid.NewGuid().ToString("N");
         var before = FinanceService.GetSchoolTotals(cycle);
 
-        using (var connection = DatabaseService.OpenConnection())
-        {
-            long firstStudent = 0;
-            for (var i = 0; i < 2; i++)
-            {
-                using var student = connection.CreateCommand();
-                student.CommandText =
-                    """
-                    INSERT INTO Students (FirstName, LastName, DOB, Gender, StudentGroup, EntryGroup, Department, ClassLevel, Address, FatherName, FatherPhone, MotherName, MotherPhone)
-                    VALUES ('Totals', 'Pupil', '2015-01-01', 'Male', 'Existing', 'Existing', @department, 'Basic 1', '-', '-', '-', '-', '-');
-                    SELECT last_insert_rowid();
-                    """;
-                student.Parameters.AddWithValue("@department", department);
-                var id = (long)student.ExecuteScalar()!;
-                if (i == 0) firstStudent = id;
-            }
-
-            // One bill in the cycle (charged to both students) and one in a far later cycle.
-            foreach (var (year, amount) in new[] { (cycle.Year, 50000L), ("2999-3000", 70000L) })
-            {
-                using var bill = connection.CreateCommand();
-                bill.CommandText =
-                    """
-                    INSERT INTO TermBills (AcademicYear, Term, Category, Department, BillType, ClassLevel, BillName, Amount, AmountPesewas)
-                    VALUES (@year, @term, 'Existing Student Bill', @department, 'Tuition / Main Fee', 'All', '', @amount / 100.0, @amount)
-                    """;
-                bill.Parameters.AddWithValue("@year", year);
-                bill.Parameters.AddWithValue("@term", cycle.Term);
-                bill.Parameters.AddWithValue("@department", department);
-                bill.Parameters.AddWithValue("@amount", amount);
-                bill.ExecuteNonQuery();
-            }
-
-            foreach (var (year, amount) in new[] { (cycle.Year, 30000L), ("2999-3000", 9000L) })
-            {
-                using var payment = connection.CreateCommand();
-                payment.CommandText =
-                    """
-                    INSERT INTO Payments (StudentId, FeeType, Amount, AmountPesewas, PaymentDate, Term, AcademicYear)
-                    VALUES (@studentId, 'School Fees', @amount / 100.0, @amount, '2026-01-01', @term, @year)
-                    """;
-                payment.Parameters.AddWithValue("@studentId", firstStudent);
-                payment.Parameters.AddWithValue("@amount", amount);
-                payment.Parameters.AddWithValue("@term", cycle.Term);
-                payment.Parameters.AddWithValue("@year", year);
-                payment.ExecuteNonQuery();
-            }
-        }
+        var firstStudent = WindowRows.SaveStudent("Totals", "Pupil", department, "Basic 1");
+        WindowRows.SaveStudent("Totals", "Pupil", department, "Basic 1");
+        // One bill in the cycle (charged to both students) and one in a far later cycle.
+        WindowRows.SaveBill(cycle.Year, cycle.Term, department, 50000L);
+        WindowRows.SaveBill("2999-3000", cycle.Term, department, 70000L);
+        WindowRows.SavePayment(firstStudent, 30000L, cycle.Year, cycle.Term);
+        WindowRows.SavePayment(firstStudent, 9000L, "2999-3000", cycle.Term);
 
         var after = FinanceService.GetSchoolTotals(cycle);
         Assert.Equal(100000L, after.TotalBillPesewas - before.TotalBillPesewas);

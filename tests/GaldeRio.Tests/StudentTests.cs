@@ -15,26 +15,6 @@ public class StudentTests
 {
     private static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
 
-    /// <summary>RegistrationWindow's INSERT for a new registration, with fixed details.</summary>
-    private static int SaveStudent(string first, string last, string dob, string fatherPhone, string classLevel = "BASIC ONE")
-    {
-        using var connection = DatabaseService.OpenConnection();
-        using var command = connection.CreateCommand();
-        command.CommandText = """
-            INSERT INTO Students
-                (FirstName, MiddleName, LastName, DOB, Gender, StudentGroup, EntryGroup, EnrollmentAcademicYear, EnrollmentTerm, Age, Department, ClassLevel, Address, FatherName, FatherPhone, MotherName, MotherPhone, SpecialConditions)
-            VALUES
-                (@first, NULL, @last, @dob, 'Male', 'Existing', 'Existing', '2026-2027', 'First-Term', 10, 'Lower Primary', @class, 'Accra', 'Kofi', @fatherPhone, 'Ama', '+233200000002', 'None');
-            SELECT last_insert_rowid();
-            """;
-        command.Parameters.AddWithValue("@first", first);
-        command.Parameters.AddWithValue("@last", last);
-        command.Parameters.AddWithValue("@dob", dob);
-        command.Parameters.AddWithValue("@fatherPhone", fatherPhone);
-        command.Parameters.AddWithValue("@class", classLevel);
-        return Convert.ToInt32(command.ExecuteScalar());
-    }
-
     /// <summary>AttendanceWindow.btnSaveAttendance_Click's INSERT for one row.</summary>
     private static void SaveAttendance(int studentId, string date, string status, AcademicCycle cycle)
     {
@@ -127,9 +107,9 @@ public class StudentTests
     public void FindDuplicateStudents_ListsOnlyGroupsMatchingEverySelectedField()
     {
         string first = Unique("Ato");
-        int a = SaveStudent(first, "Quaye", "2015-03-03", "+233241111111");
-        int b = SaveStudent(" " + first.ToUpper(), "quaye", "2015-03-03", "+233242222222");
-        int other = SaveStudent(first, "Quaye", "2015-04-04", "+233241111111");
+        int a = WindowRows.SaveStudent(first, "Quaye", dob: "2015-03-03", fatherPhone: "+233241111111");
+        int b = WindowRows.SaveStudent(" " + first.ToUpper(), "quaye", dob: "2015-03-03", fatherPhone: "+233242222222");
+        int other = WindowRows.SaveStudent(first, "Quaye", dob: "2015-04-04", fatherPhone: "+233241111111");
 
         var byNameAndDob = StudentMaintenanceService.FindDuplicateStudents(
             new DuplicateMatchCriteria { Father = false, Mother = false });
@@ -143,7 +123,7 @@ public class StudentTests
     public void DeleteDuplicateCopies_KeepsTheLowestIdWithItsAttendance()
     {
         string first = Unique("Esi");
-        int[] ids = [SaveStudent(first, "Addo", "2015-06-06", "+233243333333"), SaveStudent(first, "Addo", "2015-06-06", "+233243333333"), SaveStudent(first, "Addo", "2015-06-06", "+233243333333")];
+        int[] ids = [WindowRows.SaveStudent(first, "Addo", dob: "2015-06-06", fatherPhone: "+233243333333"), WindowRows.SaveStudent(first, "Addo", dob: "2015-06-06", fatherPhone: "+233243333333"), WindowRows.SaveStudent(first, "Addo", dob: "2015-06-06", fatherPhone: "+233243333333")];
         var cycle = new AcademicCycle("2026-2027", "First-Term");
         SaveAttendance(ids[0], "2031-01-06", "Present", cycle);
         SaveAttendance(ids[2], "2031-01-06", "Absent", cycle);
@@ -160,8 +140,8 @@ public class StudentTests
     [Fact]
     public void DeleteStudents_RemovesTheStudentsAndTheirAttendance()
     {
-        int a = SaveStudent(Unique("Kofi"), "Asante", "2015-07-07", "+233244444444");
-        int b = SaveStudent(Unique("Kofi"), "Asante", "2015-07-07", "+233244444444");
+        int a = WindowRows.SaveStudent(Unique("Kofi"), "Asante", dob: "2015-07-07", fatherPhone: "+233244444444");
+        int b = WindowRows.SaveStudent(Unique("Kofi"), "Asante", dob: "2015-07-07", fatherPhone: "+233244444444");
         SaveAttendance(a, "2031-01-07", "Absent", new AcademicCycle("2026-2027", "First-Term"));
 
         Assert.Equal(2, StudentMaintenanceService.DeleteStudents([a, b]));
@@ -172,14 +152,14 @@ public class StudentTests
     [Fact]
     public void ClearStudentDatabase_EmptiesStudentsAndAttendance_AndIdsRestartFromOne()
     {
-        int id = SaveStudent(Unique("Yaa"), "Mensah", "2015-08-08", "+233245555555");
+        int id = WindowRows.SaveStudent(Unique("Yaa"), "Mensah", dob: "2015-08-08", fatherPhone: "+233245555555");
         SaveAttendance(id, "2031-01-08", "Late", new AcademicCycle("2026-2027", "First-Term"));
 
         StudentMaintenanceService.ClearStudentDatabase();
 
         Assert.Equal(0, Count("SELECT COUNT(*) FROM Students"));
         Assert.Equal(0, Count("SELECT COUNT(*) FROM Attendance"));
-        Assert.Equal(1, SaveStudent(Unique("Yaa"), "Mensah", "2015-08-08", "+233245555555"));
+        Assert.Equal(1, WindowRows.SaveStudent(Unique("Yaa"), "Mensah", dob: "2015-08-08", fatherPhone: "+233245555555"));
     }
 
     [Fact]
@@ -187,8 +167,8 @@ public class StudentTests
     {
         var cycle = new AcademicCycle(Unique("Y"), "Second-Term");
         string first = Unique("Ada");
-        int absent = SaveStudent(first, "Obi", "2015-09-09", "+233246666666", "BASIC TWO");
-        int present = SaveStudent(Unique("Ben"), "Obi", "2015-09-09", "+233246666666");
+        int absent = WindowRows.SaveStudent(first, "Obi", classLevel: "BASIC TWO", dob: "2015-09-09", fatherPhone: "+233246666666");
+        int present = WindowRows.SaveStudent(Unique("Ben"), "Obi", dob: "2015-09-09", fatherPhone: "+233246666666");
         SaveAttendance(absent, "2031-02-03", "Absent", cycle);
         SaveAttendance(present, "2031-02-03", "Present", cycle);
         SaveAttendance(present, "2031-02-04", "Absent", cycle);

@@ -1,0 +1,78 @@
+/*
+ * The windows' own inserts of a student, a term bill and a payment, copied here with their SQL
+ * unchanged because WPF windows cannot run in the tests. Year and term default to the active cycle,
+ * as the windows take them; the other values the tests do not vary have fixed defaults.
+ */
+using GaldeRio.Services;
+using Microsoft.Data.Sqlite;
+
+namespace GaldeRio.Tests;
+
+internal static class WindowRows
+{
+    /// <summary>RegistrationWindow's INSERT for a new registration; returns the new Id.</summary>
+    internal static int SaveStudent(string first, string last, string department = "Lower Primary", string classLevel = "BASIC ONE",
+        string group = "Existing", string? year = null, string? term = null, string middle = "", string dob = "2015-01-01", string fatherPhone = "+233200000001")
+    {
+        var cycle = DatabaseService.GetAcademicCycle();
+        using var connection = DatabaseService.OpenConnection();
+        using SqliteCommand command = new(@"
+                    INSERT INTO Students
+                        (FirstName, MiddleName, LastName, DOB, Gender, StudentGroup, EntryGroup, EnrollmentAcademicYear, EnrollmentTerm, Age, Department, ClassLevel, Address, FatherName, FatherPhone, MotherName, MotherPhone, SpecialConditions)
+                    VALUES
+                        (@first, @middle, @last, @dob, @gender, @group, @entryGroup, @enrollmentYear, @enrollmentTerm, @age, @dept, @class, @address, @fatherName, @fatherPhone, @motherName, @motherPhone, @conditions);
+                    SELECT last_insert_rowid();", connection);
+        StudentRegistrationRules.AddStudentParameters(command, first, middle, last, dob, "Female", group, 10,
+            department, classLevel, "Accra", "Kofi", fatherPhone, "Ama", "+233200000002", "None");
+        command.Parameters.AddWithValue("@entryGroup", group);
+        command.Parameters.AddWithValue("@enrollmentYear", year ?? cycle.Year);
+        command.Parameters.AddWithValue("@enrollmentTerm", term ?? cycle.Term);
+        return Convert.ToInt32(command.ExecuteScalar());
+    }
+
+    /// <summary>BillingWindow.btnSaveBill_Click's upsert.</summary>
+    internal static void SaveBill(string year, string term, string department, long amountPesewas, string category = "Existing Student Bill",
+        string billType = "Tuition / Main Fee", string classLevel = "All", string billName = "Tuition / Main Fee")
+    {
+        using var connection = DatabaseService.OpenConnection();
+        using var cmd = connection.CreateCommand();
+        cmd.CommandText = @"
+                        INSERT INTO TermBills (AcademicYear, Term, Category, Department, BillType, ClassLevel, BillName, Amount, AmountPesewas)
+                        VALUES (@year, @term, @category, @department, @billType, @classLevel, @billName, @legacyAmount, @amountPesewas)
+                        ON CONFLICT(AcademicYear, Term, Category, Department, BillType, ClassLevel, BillName)
+                        DO UPDATE SET
+                            Amount = excluded.Amount,
+                            AmountPesewas = excluded.AmountPesewas";
+        cmd.Parameters.AddWithValue("@year", year);
+        cmd.Parameters.AddWithValue("@term", term);
+        cmd.Parameters.AddWithValue("@category", category);
+        cmd.Parameters.AddWithValue("@department", department);
+        cmd.Parameters.AddWithValue("@billType", billType);
+        cmd.Parameters.AddWithValue("@classLevel", classLevel);
+        cmd.Parameters.AddWithValue("@billName", billName);
+        cmd.Parameters.AddWithValue("@legacyAmount", Money.ToDecimal(amountPesewas));
+        cmd.Parameters.AddWithValue("@amountPesewas", amountPesewas);
+        cmd.ExecuteNonQuery();
+    }
+
+    /// <summary>PaymentWindow.SavePayment; returns the receipt number.</summary>
+    internal static long SavePayment(long studentId, long amountPesewas, string? year = null, string? term = null,
+        string feeType = "School Fees", DateTimeOffset? paymentDate = null)
+    {
+        var cycle = DatabaseService.GetAcademicCycle();
+        using var connection = DatabaseService.OpenConnection();
+        using var cmd = connection.CreateCommand();
+        cmd.CommandText = @"
+                    INSERT INTO Payments (StudentId, FeeType, Amount, AmountPesewas, PaymentDate, Term, AcademicYear)
+                    VALUES (@studentId, @feeType, @legacyAmount, @amountPesewas, @paymentDate, @term, @year);
+                    SELECT last_insert_rowid();";
+        cmd.Parameters.AddWithValue("@studentId", studentId);
+        cmd.Parameters.AddWithValue("@feeType", feeType);
+        cmd.Parameters.AddWithValue("@legacyAmount", Money.ToDecimal(amountPesewas));
+        cmd.Parameters.AddWithValue("@amountPesewas", amountPesewas);
+        cmd.Parameters.AddWithValue("@paymentDate", (paymentDate ?? DateTimeOffset.Now).ToString("O"));
+        cmd.Parameters.AddWithValue("@term", term ?? cycle.Term);
+        cmd.Parameters.AddWithValue("@year", year ?? cycle.Year);
+        return Convert.ToInt64(cmd.ExecuteScalar());
+    }
+}
