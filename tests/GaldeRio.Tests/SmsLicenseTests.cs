@@ -50,41 +50,24 @@ public class SmsLicenseTests
     }
 
     [Fact]
-    public async Task NoApiKeyFailsWithoutARequest()
+    public async Task MissingKeyFailsWithoutARequestAndWrongKeyReturnsTheGatewayError()
     {
         var log = NewLogFile();
         using var gateway = new StubServer("SmsGateway", "--api-key", "key-1", "--log-file", log);
-        await WithEnvironment(new()
-        {
-            [SmsService.ApiKeyEnvironmentVariable] = null,
-            [SmsService.UrlEnvironmentVariable] = gateway.Url + "/api/sms/quick"
-        }, async () =>
+        var url = gateway.Url + "/api/sms/quick";
+        await WithEnvironment(new() { [SmsService.ApiKeyEnvironmentVariable] = null, [SmsService.UrlEnvironmentVariable] = url }, async () =>
         {
             var result = await SmsService.SendSmsAsync("0241234567", "Hello");
-
             Assert.False(result.Success);
             Assert.Contains("not configured", result.Message);
-            Assert.False(File.Exists(log));
         });
-    }
-
-    [Fact]
-    public async Task WrongKeyReturnsTheGatewayError()
-    {
-        var log = NewLogFile();
-        using var gateway = new StubServer("SmsGateway", "--api-key", "key-1", "--log-file", log);
-        await WithEnvironment(new()
-        {
-            [SmsService.ApiKeyEnvironmentVariable] = "wrong-key",
-            [SmsService.UrlEnvironmentVariable] = gateway.Url + "/api/sms/quick"
-        }, async () =>
+        await WithEnvironment(new() { [SmsService.ApiKeyEnvironmentVariable] = "wrong-key", [SmsService.UrlEnvironmentVariable] = url }, async () =>
         {
             var result = await SmsService.SendSmsAsync("0241234567", "Hello");
-
             Assert.False(result.Success);
             Assert.Equal("mNotify rejected the SMS request (HTTP 401): Invalid API key.", result.Message);
-            Assert.False(File.Exists(log));
         });
+        Assert.False(File.Exists(log));
     }
 
     [Fact]
