@@ -292,7 +292,7 @@ public partial class StudentListWindow : Window
         // Two separate Yes answers are needed; any other answer at either prompt returns without
         // touching the data.
         var firstWarning = MessageBox.Show(
-            "This will delete every student record in the database, including linked payments and attendance records. Student IDs will restart from 1.\n\nContinue?",
+            "This will delete every student record in the database, including linked payments, attendance records, SBA scores and teacher comments. Student IDs will restart from 1.\n\nContinue?",
             "Clear Student Database",
             MessageBoxButton.YesNo,
             MessageBoxImage.Warning);

@@ -210,9 +210,12 @@ public static class StudentMaintenanceService
         try
         {
             // Child tables are emptied before Students, the same order DeleteStudentIds uses for
-            // each student.
+            // each student. SBA marks and teacher comments go too, since the restarted ids would
+            // otherwise hand them to the next students.
             Execute(connection, transaction, "DELETE FROM Attendance");
             Execute(connection, transaction, "DELETE FROM Payments");
+            Execute(connection, transaction, "DELETE FROM SbaScores");
+            Execute(connection, transaction, "DELETE FROM TerminalReportComments");
             Execute(connection, transaction, "DELETE FROM Students");
             // Removing these sqlite_sequence rows resets the AUTOINCREMENT counters, so new
             // students, payments and attendance records start numbering from 1 again.

@@ -13,43 +13,6 @@ public class ReportTests
 {
     private static string Unique(string prefix) => prefix + " " + Guid.NewGuid().ToString("N")[..8];
 
-    /// <summary>
-    /// SbaWindow.btnSave_Click for one class and subject: scores as SbaRow.Recalculate computes
-    /// them (marks given as sub-total and exam mark) and competition-ranked subject positions.
-    /// </summary>
-    private static void SaveSba(string classLevel, string subject, params (int StudentId, decimal SubTotal, decimal ExamMark)[] marks)
-    {
-        var cycle = DatabaseService.GetAcademicCycle();
-        var totals = marks.Select(m => Math.Round(m.SubTotal * 0.5M, 2) + Math.Round(m.ExamMark * 0.5M, 2)).ToList();
-        using var connection = DatabaseService.OpenConnection();
-        for (var i = 0; i < marks.Length; i++)
-        {
-            var grade = SbaGradingService.Grade(totals[i]);
-            using var command = connection.CreateCommand();
-            command.CommandText = """
-                INSERT INTO SbaScores
-                    (StudentId, AcademicYear, Term, ClassLevel, Subject, ClassTest1, ClassTest2, ClassTest3, ClassTest4, MidTerm, HomeProject, SubTotal, ClassScore, ExamMark, ExamScore, TotalScore, Grade, Remark, SubjectPosition, UpdatedAt)
-                VALUES
-                    (@studentId, @year, @term, @classLevel, @subject, 0, 0, 0, 0, 0, @subTotal, @subTotal, @classScore, @examMark, @examScore, @totalScore, @grade, @remark, @position, @updatedAt)
-                """;
-            command.Parameters.AddWithValue("@studentId", marks[i].StudentId);
-            command.Parameters.AddWithValue("@year", cycle.Year);
-            command.Parameters.AddWithValue("@term", cycle.Term);
-            command.Parameters.AddWithValue("@classLevel", classLevel);
-            command.Parameters.AddWithValue("@subject", subject);
-            command.Parameters.AddWithValue("@subTotal", marks[i].SubTotal);
-            command.Parameters.AddWithValue("@classScore", Math.Round(marks[i].SubTotal * 0.5M, 2));
-            command.Parameters.AddWithValue("@examMark", marks[i].ExamMark);
-            command.Parameters.AddWithValue("@examScore", Math.Round(marks[i].ExamMark * 0.5M, 2));
-            command.Parameters.AddWithValue("@totalScore", totals[i]);
-            command.Parameters.AddWithValue("@grade", grade.Grade);
-            command.Parameters.AddWithValue("@remark", grade.Remark);
-            command.Parameters.AddWithValue("@position", 1 + totals.Count(total => total > totals[i]));
-            command.Parameters.AddWithValue("@updatedAt", DateTimeOffset.Now.ToString("O"));
-            command.ExecuteNonQuery();
-        }
-    }
-
     [Fact]
     public void StudentList_ListsAllByDepartmentAndByClass()
     {
@@ -135,8 +98,8 @@ public class ReportTests
         var kofi = WindowRows.SaveStudent("Kofi", "Badu", classLevel, classLevel);
         var esi = WindowRows.SaveStudent("Esi", "Cobbina", classLevel, classLevel);
         WindowRows.SaveStudent("Yaw", "Dankwa", classLevel, classLevel);
-        SaveSba(classLevel, "R.M.E", (ama, 80, 80), (esi, 60, 60));
-        SaveSba(classLevel, "Mathematics", (ama, 70, 70), (kofi, 90, 90), (esi, 30, 30));
+        WindowRows.SaveSba(classLevel, "R.M.E", (ama, 80, 80), (esi, 60, 60));
+        WindowRows.SaveSba(classLevel, "Mathematics", (ama, 70, 70), (kofi, 90, 90), (esi, 30, 30));
 
         var report = SbaReportService.BroadsheetReport(classLevel);
 
@@ -155,8 +118,8 @@ public class ReportTests
         var classLevel = Unique("Class");
         var ama = WindowRows.SaveStudent("Ama", "Asante", classLevel, classLevel);
         var kofi = WindowRows.SaveStudent("Kofi", "Badu", classLevel, classLevel);
-        SaveSba(classLevel, "O.W.O.P", (ama, 50, 40), (kofi, 90, 90));
-        SaveSba(classLevel, "Science", (ama, 90, 80), (kofi, 60, 60));
+        WindowRows.SaveSba(classLevel, "O.W.O.P", (ama, 50, 40), (kofi, 90, 90));
+        WindowRows.SaveSba(classLevel, "Science", (ama, 90, 80), (kofi, 60, 60));
 
         var report = SbaReportService.GetTerminalReport(ama);
 

@@ -150,15 +150,19 @@ public class StudentTests
     }
 
     [Fact]
-    public void ClearStudentDatabase_EmptiesStudentsAndAttendance_AndIdsRestartFromOne()
+    public void ClearStudentDatabase_EmptiesStudentsAttendanceSbaAndComments_AndIdsRestartFromOne()
     {
         int id = WindowRows.SaveStudent(Unique("Yaa"), "Mensah", dob: "2015-08-08", fatherPhone: "+233245555555");
         SaveAttendance(id, "2031-01-08", "Late", new AcademicCycle("2026-2027", "First-Term"));
+        WindowRows.SaveSba("BASIC ONE", "Science", (id, 70, 80));
+        SbaReportService.SaveComment(new SbaReportService.TerminalReportComment { StudentId = id, Conduct = "Respectful" });
 
         StudentMaintenanceService.ClearStudentDatabase();
 
         Assert.Equal(0, Count("SELECT COUNT(*) FROM Students"));
         Assert.Equal(0, Count("SELECT COUNT(*) FROM Attendance"));
+        Assert.Equal(0, Count("SELECT COUNT(*) FROM SbaScores"));
+        Assert.Equal(0, Count("SELECT COUNT(*) FROM TerminalReportComments"));
         Assert.Equal(1, WindowRows.SaveStudent(Unique("Yaa"), "Mensah", dob: "2015-08-08", fatherPhone: "+233245555555"));
     }
 

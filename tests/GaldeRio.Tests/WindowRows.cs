@@ -1,5 +1,5 @@
 /*
- * The windows' own inserts of a student, a term bill and a payment, copied here with their SQL
+ * The windows' own inserts of a student, a term bill, a payment and SBA scores, copied here with their SQL
  * unchanged because WPF windows cannot run in the tests. Year and term default to the active cycle,
  * as the windows take them; the other values the tests do not vary have fixed defaults.
  */
@@ -74,5 +74,42 @@ internal static class WindowRows
         cmd.Parameters.AddWithValue("@term", term ?? cycle.Term);
         cmd.Parameters.AddWithValue("@year", year ?? cycle.Year);
         return Convert.ToInt64(cmd.ExecuteScalar());
+    }
+
+    /// <summary>
+    /// SbaWindow.btnSave_Click for one class and subject: scores as SbaRow.Recalculate computes
+    /// them (marks given as sub-total and exam mark) and competition-ranked subject positions.
+    /// </summary>
+    internal static void SaveSba(string classLevel, string subject, params (int StudentId, decimal SubTotal, decimal ExamMark)[] marks)
+    {
+        var cycle = DatabaseService.GetAcademicCycle();
+        var totals = marks.Select(m => Math.Round(m.SubTotal * 0.5M, 2) + Math.Round(m.ExamMark * 0.5M, 2)).ToList();
+        using var connection = DatabaseService.OpenConnection();
+        for (var i = 0; i < marks.Length; i++)
+        {
+            var grade = SbaGradingService.Grade(totals[i]);
+            using var command = connection.CreateCommand();
+            command.CommandText = """
+                INSERT INTO SbaScores
+                    (StudentId, AcademicYear, Term, ClassLevel, Subject, ClassTest1, ClassTest2, ClassTest3, ClassTest4, MidTerm, HomeProject, SubTotal, ClassScore, ExamMark, ExamScore, TotalScore, Grade, Remark, SubjectPosition, UpdatedAt)
+                VALUES
+                    (@studentId, @year, @term, @classLevel, @subject, 0, 0, 0, 0, 0, @subTotal, @subTotal, @classScore, @examMark, @examScore, @totalScore, @grade, @remark, @position, @updatedAt)
+                """;
+            command.Parameters.AddWithValue("@studentId", marks[i].StudentId);
+            command.Parameters.AddWithValue("@year", cycle.Year);
+            command.Parameters.AddWithValue("@term", cycle.Term);
+            command.Parameters.AddWithValue("@classLevel", classLevel);
+            command.Parameters.AddWithValue("@subject", subject);
+            command.Parameters.AddWithValue("@subTotal", marks[i].SubTotal);
+            command.Parameters.AddWithValue("@classScore", Math.Round(marks[i].SubTotal * 0.5M, 2));
+            command.Parameters.AddWithValue("@examMark", marks[i].ExamMark);
+            command.Parameters.AddWithValue("@examScore", Math.Round(marks[i].ExamMark * 0.5M, 2));
+            command.Parameters.AddWithValue("@totalScore", totals[i]);
+            command.Parameters.AddWithValue("@grade", grade.Grade);
+            command.Parameters.AddWithValue("@remark", grade.Remark);
+            command.Parameters.AddWithValue("@position", 1 + totals.Count(total => total > totals[i]));
+            command.Parameters.AddWithValue("@updatedAt", DateTimeOffset.Now.ToString("O"));
+            command.ExecuteNonQuery();
+        }
     }
 }
