@@ -14,7 +14,9 @@ public static class FinanceService
 {
     /// <summary>
     /// Returns an all-zero FinanceTotals when no Students row has this id, rather than throwing;
-    /// otherwise it counts every bill and payment on or before targetCycle.
+    /// otherwise it counts every payment on or before targetCycle and every bill from the
+    /// student's enrollment cycle up to targetCycle, so its bill total matches the last row of
+    /// GetStudentTermHistory.
     /// </summary>
     public static FinanceTotals GetStudentTotals(int studentId, AcademicCycle targetCycle)
     {
@@ -193,16 +195,20 @@ public static class FinanceService
     }
 
     /// <summary>
-    /// A student is a new entrant for a bill only if EntryGroup is New and the bill's year and term
-    /// equal the enrollment year and term; all comparisons ignore case. A new-entrant bill must be
-    /// a New Entrance Bill with Department All; any other bill must be an Existing Student Bill for
-    /// the student's own department. ClassLevel All matches every class. Example: a New student
-    /// enrolled in First-Term is charged that term's New Entrance Bill rows but not its Existing
-    /// Student Bill rows, and from Second-Term on gets only departmental Existing Student Bill
-    /// rows.
+    /// A bill of a cycle before the student's enrollment cycle never applies, the same cut the
+    /// term history makes. A student is a new entrant for a bill only if EntryGroup is New and the
+    /// bill's year and term equal the enrollment year and term; all comparisons ignore case. A
+    /// new-entrant bill must be a New Entrance Bill with Department All; any other bill must be an
+    /// Existing Student Bill for the student's own department. ClassLevel All matches every class.
+    /// Example: a New student enrolled in First-Term is charged that term's New Entrance Bill rows
+    /// but not its Existing Student Bill rows, and from Second-Term on gets only departmental
+    /// Existing Student Bill rows.
     /// </summary>
     private static bool BillAppliesToStudent(StudentProfile student, BillProfile bill)
     {
+        if (AcademicCalendar.IsBefore(bill.AcademicYear, bill.Term, new AcademicCycle(student.EnrollmentAcademicYear, student.EnrollmentTerm)))
+            return false;
+
         bool matchesEntry =
             string.Equals(student.EntryGroup, "New", StringComparison.OrdinalIgnoreCase)
             && string.Equals(student.EnrollmentAcademicYear, bill.AcademicYear, StringComparison.OrdinalIgnoreCase)

@@ -2,8 +2,8 @@
  * Tests the finance and staff jobs through the services their windows call: term bills and fee
  * payments saved with the windows' own SQL, totals and history from FinanceService, payment edits
  * through PaymentMaintenanceService, the past-record reports and staff payroll. Each test uses its
- * own early academic year, and the bills it saves are removed afterwards so they never charge
- * students of other tests.
+ * own early academic year, whose bills are removed afterwards, or its own department and class, so
+ * its bills never charge students of other tests.
  */
 using System.Data;
 using System.Xml.Linq;
@@ -61,6 +61,24 @@ public sealed class FinanceStaffTests : IDisposable
         Assert.Equal(500_00, FinanceService.GetStudentTotals(newcomer, new AcademicCycle(year, "First-Term")).TotalBillPesewas);
         Assert.Equal(350_00, FinanceService.GetStudentTotals(existing, new AcademicCycle(year, "First-Term")).TotalBillPesewas);
         Assert.Equal(900_00, FinanceService.GetStudentTotals(newcomer, new AcademicCycle(year, "Second-Term")).TotalBillPesewas);
+    }
+
+    [Fact]
+    public void BillsOfCyclesBeforeEnrolmentAreNotCharged_TotalsAgreeWithHistory()
+    {
+        var cycle = DatabaseService.GetAcademicCycle();
+        string department = "Dept " + Guid.NewGuid().ToString("N"), classLevel = "Class " + Guid.NewGuid().ToString("N");
+        string lastYear = AcademicCalendar.FormatAcademicYear(AcademicCalendar.GetAcademicYearStart(cycle.Year) - 1);
+        WindowRows.SaveBill(lastYear, "First-Term", department, 700_00);
+        WindowRows.SaveBill(cycle.Year, cycle.Term, "All", 1200_00, "New Entrance Bill", classLevel: classLevel, billName: "");
+        int student = WindowRows.SaveStudent("Esi", "Finance", department, classLevel, "New");
+        WindowRows.SavePayment(student, 1500_00);
+
+        var totals = FinanceService.GetStudentTotals(student, cycle);
+        var last = FinanceService.GetStudentTermHistory(student, cycle).Last();
+
+        Assert.Equal((1200_00, -300_00), (totals.TotalBillPesewas, totals.BalancePesewas));
+        Assert.Equal(totals.BalancePesewas, last.BalancePesewas);
     }
 
     [Fact]
