@@ -321,20 +321,8 @@ public partial class RegistrationWindow : Window
             }
             else
             {
-                using SqliteCommand command = new(@"
-                    INSERT INTO Students
-                        (FirstName, MiddleName, LastName, DOB, Gender, StudentGroup, EntryGroup, EnrollmentAcademicYear, EnrollmentTerm, Age, Department, ClassLevel, Address, FatherName, FatherPhone, MotherName, MotherPhone, SpecialConditions)
-                    VALUES
-                        (@first, @middle, @last, @dob, @gender, @group, @entryGroup, @enrollmentYear, @enrollmentTerm, @age, @dept, @class, @address, @fatherName, @fatherPhone, @motherName, @motherPhone, @conditions)", connection);
-
-                AddStudentParameters(command, firstName, middleName, lastName, dob, gender, group, age,
-                    department, classLevel, address, fatherName, fatherPhone, motherName, motherPhone, specialConditions);
-                // EntryGroup starts equal to StudentGroup, and the enrollment columns record the
-                // academic cycle active when the pupil is first saved.
-                command.Parameters.AddWithValue("@entryGroup", group);
-                command.Parameters.AddWithValue("@enrollmentYear", activeCycle.Year);
-                command.Parameters.AddWithValue("@enrollmentTerm", activeCycle.Term);
-                command.ExecuteNonQuery();
+                InsertStudent(connection, firstName, middleName, lastName, dob, gender, group, age,
+                    department, classLevel, address, fatherName, fatherPhone, motherName, motherPhone, specialConditions, activeCycle);
             }
 
             MessageBox.Show(

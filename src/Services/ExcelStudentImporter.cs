@@ -125,18 +125,8 @@ public static class ExcelStudentImporter
             return null;
         }
 
-        using SqliteCommand command = new(@"
-            INSERT INTO Students
-                (FirstName, MiddleName, LastName, DOB, Gender, StudentGroup, EntryGroup, EnrollmentAcademicYear, EnrollmentTerm, Age, Department, ClassLevel, Address, FatherName, FatherPhone, MotherName, MotherPhone, SpecialConditions)
-            VALUES
-                (@first, @middle, @last, @dob, @gender, @group, @entryGroup, @enrollmentYear, @enrollmentTerm, @age, @dept, @class, @address, @fatherName, @fatherPhone, @motherName, @motherPhone, @conditions)", connection);
-
-        AddStudentParameters(command, firstName, Read("MiddleName"), lastName, dob, gender, group, CalculateAge(birthDate),
-            department, classLevel, Read("Address"), Read("FatherName"), fatherPhone, Read("MotherName"), motherPhone, string.Join(", ", conditions));
-        command.Parameters.AddWithValue("@entryGroup", group);
-        command.Parameters.AddWithValue("@enrollmentYear", activeCycle.Year);
-        command.Parameters.AddWithValue("@enrollmentTerm", activeCycle.Term);
-        command.ExecuteNonQuery();
+        InsertStudent(connection, firstName, Read("MiddleName"), lastName, dob, gender, group, CalculateAge(birthDate),
+            department, classLevel, Read("Address"), Read("FatherName"), fatherPhone, Read("MotherName"), motherPhone, string.Join(", ", conditions), activeCycle);
         return null;
     }
 

@@ -1,7 +1,7 @@
 /*
  * The student rules shared by the registration form and the Excel import: age from a date of
  * birth, parent phones as a plus sign, country code and digits, the fifteen Students parameters
- * both write, and the duplicate test run before a student is saved.
+ * both write, the insert of a new student, and the duplicate test run before a student is saved.
  */
 using Microsoft.Data.Sqlite;
 
@@ -103,6 +103,44 @@ public static class StudentRegistrationRules
         command.Parameters.AddWithValue("@motherName", motherName);
         command.Parameters.AddWithValue("@motherPhone", motherPhone);
         command.Parameters.AddWithValue("@conditions", specialConditions);
+    }
+
+    /// <summary>
+    /// Inserts a new student with the fifteen shared values. EntryGroup starts equal to
+    /// StudentGroup, and the enrollment columns record the academic cycle active when the pupil is
+    /// first saved.
+    /// </summary>
+    public static void InsertStudent(
+        SqliteConnection connection,
+        string firstName,
+        string middleName,
+        string lastName,
+        string dob,
+        string gender,
+        string group,
+        int age,
+        string department,
+        string classLevel,
+        string address,
+        string fatherName,
+        string fatherPhone,
+        string motherName,
+        string motherPhone,
+        string specialConditions,
+        AcademicCycle enrollmentCycle)
+    {
+        using SqliteCommand command = new(@"
+                    INSERT INTO Students
+                        (FirstName, MiddleName, LastName, DOB, Gender, StudentGroup, EntryGroup, EnrollmentAcademicYear, EnrollmentTerm, Age, Department, ClassLevel, Address, FatherName, FatherPhone, MotherName, MotherPhone, SpecialConditions)
+                    VALUES
+                        (@first, @middle, @last, @dob, @gender, @group, @entryGroup, @enrollmentYear, @enrollmentTerm, @age, @dept, @class, @address, @fatherName, @fatherPhone, @motherName, @motherPhone, @conditions)", connection);
+
+        AddStudentParameters(command, firstName, middleName, lastName, dob, gender, group, age,
+            department, classLevel, address, fatherName, fatherPhone, motherName, motherPhone, specialConditions);
+        command.Parameters.AddWithValue("@entryGroup", group);
+        command.Parameters.AddWithValue("@enrollmentYear", enrollmentCycle.Year);
+        command.Parameters.AddWithValue("@enrollmentTerm", enrollmentCycle.Term);
+        command.ExecuteNonQuery();
     }
 
     /// <summary>

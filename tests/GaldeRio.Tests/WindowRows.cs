@@ -1,7 +1,9 @@
 /*
- * The windows' own inserts of a student, a term bill, a payment and SBA scores, copied here with their SQL
- * unchanged because WPF windows cannot run in the tests. Year and term default to the active cycle,
- * as the windows take them; the other values the tests do not vary have fixed defaults.
+ * The windows' own saves of a student, a term bill, a payment and SBA scores. A student goes through
+ * StudentRegistrationRules.InsertStudent, as RegistrationWindow's does; the others are copied here
+ * with their SQL unchanged because WPF windows cannot run in the tests. Year and term default to
+ * the active cycle, as the windows take them; the other values the tests do not vary have fixed
+ * defaults.
  */
 using GaldeRio.Services;
 using Microsoft.Data.Sqlite;
@@ -10,23 +12,15 @@ namespace GaldeRio.Tests;
 
 internal static class WindowRows
 {
-    /// <summary>RegistrationWindow's INSERT for a new registration; returns the new Id.</summary>
+    /// <summary>RegistrationWindow's insert of a new registration; returns the new Id.</summary>
     internal static int SaveStudent(string first, string last, string department = "Lower Primary", string classLevel = "BASIC ONE",
         string group = "Existing", string? year = null, string? term = null, string middle = "", string dob = "2015-01-01", string fatherPhone = "+233200000001")
     {
         var cycle = DatabaseService.GetAcademicCycle();
         using var connection = DatabaseService.OpenConnection();
-        using SqliteCommand command = new(@"
-                    INSERT INTO Students
-                        (FirstName, MiddleName, LastName, DOB, Gender, StudentGroup, EntryGroup, EnrollmentAcademicYear, EnrollmentTerm, Age, Department, ClassLevel, Address, FatherName, FatherPhone, MotherName, MotherPhone, SpecialConditions)
-                    VALUES
-                        (@first, @middle, @last, @dob, @gender, @group, @entryGroup, @enrollmentYear, @enrollmentTerm, @age, @dept, @class, @address, @fatherName, @fatherPhone, @motherName, @motherPhone, @conditions);
-                    SELECT last_insert_rowid();", connection);
-        StudentRegistrationRules.AddStudentParameters(command, first, middle, last, dob, "Female", group, 10,
-            department, classLevel, "Accra", "Kofi", fatherPhone, "Ama", "+233200000002", "None");
-        command.Parameters.AddWithValue("@entryGroup", group);
-        command.Parameters.AddWithValue("@enrollmentYear", year ?? cycle.Year);
-        command.Parameters.AddWithValue("@enrollmentTerm", term ?? cycle.Term);
+        StudentRegistrationRules.InsertStudent(connection, first, middle, last, dob, "Female", group, 10,
+            department, classLevel, "Accra", "Kofi", fatherPhone, "Ama", "+233200000002", "None", new AcademicCycle(year ?? cycle.Year, term ?? cycle.Term));
+        using SqliteCommand command = new("SELECT last_insert_rowid()", connection);
         return Convert.ToInt32(command.ExecuteScalar());
     }
 
