@@ -44,7 +44,7 @@ namespace GaldeRio
                     if (!passwordWindow.PasswordChanged)
                     {
                         AuthService.Logout();
-                        MessageBox.Show("You must change the default password before continuing.", "Password Change Required", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        MessageBox.Show("You must change your password before continuing.", "Password Change Required", MessageBoxButton.OK, MessageBoxImage.Warning);
                         return;
                     }
                 }

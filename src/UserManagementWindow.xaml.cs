@@ -111,11 +111,13 @@ public partial class UserManagementWindow : Window
         // With no staff selected the link is null.
         int? staffId = cmbStaff.SelectedValue is null ? null : Convert.ToInt32(cmbStaff.SelectedValue);
 
-        AuthService.SaveUser(editingUserId, txtUsername.Text, txtFullName.Text, "", role, staffId);
+        var temporaryPassword = AuthService.SaveUser(editingUserId, txtUsername.Text, txtFullName.Text, "", role, staffId);
         // The form is cleared before the reload, so the next Save starts again in Add mode.
         ClearForm();
         LoadUsers();
-        MessageBox.Show("User saved.", "Users", MessageBoxButton.OK, MessageBoxImage.Information);
+        // A new account's temporary password is shown only here, once.
+        MessageBox.Show(temporaryPassword == "" ? "User saved." : $"User saved. Give the user this temporary password: {temporaryPassword}\nThe user must change it on first login.",
+            "Users", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
     private void btnEdit_Click(object sender, RoutedEventArgs e)
@@ -143,14 +145,14 @@ public partial class UserManagementWindow : Window
         if (user == null) return;
 
         var result = MessageBox.Show(
-            $"Reset password for {user.FullName}?\n\nThe new password will be: password\nThe user must change it on next login.",
+            $"Reset password for {user.FullName}?\n\nA new temporary password will be shown once.\nThe user must change it on next login.",
             "Reset Password", MessageBoxButton.YesNo, MessageBoxImage.Warning);
         if (result != MessageBoxResult.Yes) return;
 
-        AuthService.ResetPassword(id);
+        var temporaryPassword = AuthService.ResetPassword(id);
         // Reloading refreshes the Password column for the reset user.
         LoadUsers();
-        MessageBox.Show("Password reset. Give the user the default password: password",
+        MessageBox.Show($"Password reset. Give the user this temporary password: {temporaryPassword}",
             "Password Reset", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 

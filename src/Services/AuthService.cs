@@ -19,10 +19,13 @@ namespace GaldeRio.Services
     public static class AuthService
     {
         /// <summary>
-        /// Given to every new account and to every reset. ChangePassword rejects this exact value,
-        /// so the must-change flag can only be cleared with a different password.
+        /// Makes the temporary password given to a new account or at a reset: ten random letters
+        /// and digits, drawn afresh each time, with look-alikes such as O, 0, l and 1 left out.
+        /// ChangePassword rejects the account's current password, so the must-change flag can only
+        /// be cleared with a different one.
         /// </summary>
-        private const string DefaultNewUserPassword = "password";
+        private static string NewTemporaryPassword() =>
+            RandomNumberGenerator.GetString("ABCDEFGHJKLMNPQRSTUVWXYZabcdefghijkmnpqrstuvwxyz23456789", 10);
         private const string PasswordHashPrefix = "PBKDF2-SHA256";
         /// <summary>
         /// These constants only shape newly written hashes. The iteration count is also embedded in
@@ -191,17 +194,20 @@ namespace GaldeRio.Services
         }
 
         /// <summary>
-        /// A positive id updates name, full name, role and staff link. Otherwise it inserts a new
-        /// active account with the must-change flag set to 1 and an empty plain-text column.
+        /// A positive id updates name, full name, role and staff link, and the password when a
+        /// non-blank one is given. Otherwise it inserts a new active account with the must-change
+        /// flag set to 1 and an empty plain-text column. Returns the new account's temporary
+        /// password, or "" for an update.
         /// </summary>
-        public static void SaveUser(int userId, string username, string fullName, string password, string role, int? staffId)
+        public static string SaveUser(int userId, string username, string fullName, string password, string role, int? staffId)
         {
             using var connection = DatabaseService.OpenConnection();
             using var command = connection.CreateCommand();
 
             if (userId > 0)
             {
-                command.CommandText = @"UPDATE Users SET Username = @username, FullName = @fullName, Role = @role, StaffId = @staffId WHERE Id = @id";
+                command.CommandText = @"UPDATE Users SET Username = @username, FullName = @fullName, Role = @role, StaffId = @staffId" +
+                    (string.IsNullOrWhiteSpace(password) ? "" : ", PasswordHash = @passwordHash, PasswordText = ''") + " WHERE Id = @id";
                 command.Parameters.AddWithValue("@id", userId);
             }
             else
@@ -219,25 +225,29 @@ namespace GaldeRio.Services
             // A missing staff id is written as DBNull, so the column is NULL rather than 0.
             command.Parameters.AddWithValue("@staffId", staffId.HasValue ? staffId.Value : DBNull.Value);
 
-            // A new account (id 0) always gets the default password's hash; any supplied password
+            // A new account (id 0) always gets a fresh temporary password; any supplied password
             // is ignored. For example, SaveUser(0, "amy", "Amy", "secret1", role, null) stores the
-            // default hash with the must-change flag set. For existing ids the hash parameter is
-            // only added when a non-blank password is given.
+            // temporary password's hash with the must-change flag set. For existing ids the hash
+            // parameter is only added when a non-blank password is given.
+            var temporaryPassword = userId == 0 ? NewTemporaryPassword() : "";
             if (userId == 0 || !string.IsNullOrWhiteSpace(password))
             {
-                var actualPassword = userId == 0 ? DefaultNewUserPassword : password;
+                var actualPassword = userId == 0 ? temporaryPassword : password;
                 command.Parameters.AddWithValue("@passwordHash", HashPassword(actualPassword));
             }
 
             command.ExecuteNonQuery();
+            return temporaryPassword;
         }
 
         /// <summary>
-        /// Sets the default hash, clears plain text and forces a password change. An unknown or
-        /// deactivated id matches no row, and nothing reports that.
+        /// Sets a fresh temporary password, clears plain text, forces a password change and returns
+        /// the temporary password. An unknown or deactivated id matches no row, and nothing reports
+        /// that.
         /// </summary>
-        public static void ResetPassword(int userId)
+        public static string ResetPassword(int userId)
         {
+            var temporaryPassword = NewTemporaryPassword();
             using var connection = DatabaseService.OpenConnection();
             using var command = connection.CreateCommand();
             command.CommandText = @"
@@ -247,19 +257,21 @@ namespace GaldeRio.Services
                         MustChangePassword = 1
                     WHERE Id = @id AND IsActive = 1";
             command.Parameters.AddWithValue("@id", userId);
-            command.Parameters.AddWithValue("@passwordHash", HashPassword(DefaultNewUserPassword));
+            command.Parameters.AddWithValue("@passwordHash", HashPassword(temporaryPassword));
             command.ExecuteNonQuery();
 
             if (CurrentUser != null && CurrentUser.Id == userId)
             {
                 CurrentUser.MustChangePassword = true;
             }
+
+            return temporaryPassword;
         }
 
         /// <summary>
-        /// Validates before touching the database. Null counts as empty, fewer than 6 characters is
-        /// rejected (so five letters fail and six pass), and the default password is refused by
-        /// exact ordinal match.
+        /// Validates before writing. Null counts as empty, fewer than 6 characters is rejected (so
+        /// five letters fail and six pass), and the account's current password, such as the
+        /// temporary one, is refused.
         /// </summary>
         public static bool ChangePassword(int userId, string newPassword, out string message)
         {
@@ -272,13 +284,16 @@ namespace GaldeRio.Services
                 return false;
             }
 
-            if (string.Equals(passwordToSave, DefaultNewUserPassword, StringComparison.Ordinal))
+            using var connection = DatabaseService.OpenConnection();
+            using var currentHashCommand = connection.CreateCommand();
+            currentHashCommand.CommandText = "SELECT PasswordHash FROM Users WHERE Id = @id";
+            currentHashCommand.Parameters.AddWithValue("@id", userId);
+            if (VerifyPassword(passwordToSave, currentHashCommand.ExecuteScalar()?.ToString() ?? ""))
             {
-                message = "Please choose a password different from the default password.";
+                message = "Please choose a password different from the current password.";
                 return false;
             }
 
-            using var connection = DatabaseService.OpenConnection();
             using var command = connection.CreateCommand();
             command.CommandText = @"
                     UPDATE Users

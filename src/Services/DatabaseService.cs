@@ -97,12 +97,18 @@ public static class DatabaseService
         CreateTables(connection);
         UpgradeTables(connection);
         // The BEFORE UPDATE trigger on Payments would abort the backfill's UPDATE, so both
-        // triggers are dropped first and rebuilt only after the backfill and index steps. If a
-        // step in between throws, Payments keeps no triggers until a later Initialize completes.
+        // triggers are dropped first and rebuilt after the backfill and index steps, even when a
+        // step in between throws.
         DisablePaymentProtectionTriggers(connection);
-        BackfillMoneyColumns(connection);
-        CreateIndexes(connection);
-        EnablePaymentProtectionTriggers(connection);
+        try
+        {
+            BackfillMoneyColumns(connection);
+            CreateIndexes(connection);
+        }
+        finally
+        {
+            EnablePaymentProtectionTriggers(connection);
+        }
         // Seeding runs last, so SystemSettings and Users already have their final columns.
         SeedDefaultSettings(connection);
         initialized = true;
@@ -736,13 +742,13 @@ public static class DatabaseService
         adminCommand.CommandText =
             """
             INSERT INTO Users (Username, FullName, PasswordHash, PasswordText, MustChangePassword, Role, IsActive, CreatedAt)
-            SELECT @username, @fullName, @passwordHash, '', 0, @role, 1, @createdAt
+            SELECT @username, @fullName, @passwordHash, '', 1, @role, 1, @createdAt
             WHERE NOT EXISTS (SELECT 1 FROM Users WHERE IsActive = 1)
             """;
         adminCommand.Parameters.AddWithValue("@username", "admin");
         adminCommand.Parameters.AddWithValue("@fullName", "System Administrator");
         // Only the result of AuthService.HashPassword is stored, PasswordText stays empty and
-        // MustChangePassword is 0.
+        // MustChangePassword is 1, so the seeded password must be changed at the first sign-in.
         adminCommand.Parameters.AddWithValue("@passwordHash", AuthService.HashPassword("admin123"));
         adminCommand.Parameters.AddWithValue("@role", "System Admin");
         // The round-trip O format keeps the local offset in CreatedAt.

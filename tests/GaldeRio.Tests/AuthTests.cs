@@ -9,10 +9,12 @@ namespace GaldeRio.Tests;
 
 public class AuthTests
 {
-    private static UserSession NewUser(string role)
+    private static UserSession NewUser(string role) => NewUser(role, out _);
+
+    private static UserSession NewUser(string role, out string temporaryPassword)
     {
         var username = "user" + Guid.NewGuid().ToString("N")[..8];
-        AuthService.SaveUser(0, username, "Test " + role, "", role, null);
+        temporaryPassword = AuthService.SaveUser(0, username, "Test " + role, "", role, null);
         return AuthService.GetUsers().Single(user => user.Username == username);
     }
 
@@ -25,7 +27,8 @@ public class AuthTests
         Assert.Equal("System Admin", user.Role);
         Assert.True(user.IsSystemAdmin);
         Assert.False(user.IsAdminAccountant || user.IsTeacher || user.IsHeadTeacher);
-        Assert.False(user.MustChangePassword);
+        // The seeded password must be changed at the first sign-in.
+        Assert.True(user.MustChangePassword);
 
         AuthService.Logout();
         Assert.Null(AuthService.CurrentUser);
@@ -41,23 +44,26 @@ public class AuthTests
     }
 
     [Fact]
-    public void NewAccountGetsDefaultPasswordAndMustChangeIt()
+    public void NewAccountGetsItsOwnTemporaryPasswordAndMustChangeIt()
     {
-        var user = NewUser("Teacher");
+        var user = NewUser("Teacher", out var temporary);
+        NewUser("Teacher", out var otherTemporary);
         Assert.True(user.MustChangePassword);
         Assert.True(user.IsTeacher);
+        Assert.NotEqual(temporary, otherTemporary);
+        Assert.False(AuthService.Login(user.Username, "password", out _));
 
-        Assert.True(AuthService.Login(user.Username, "password", out _));
+        Assert.True(AuthService.Login(user.Username, temporary, out _));
         Assert.True(AuthService.CurrentUser!.MustChangePassword);
 
         Assert.False(AuthService.ChangePassword(user.Id, "12345", out var tooShort));
         Assert.Equal("Password must be at least 6 characters.", tooShort);
-        Assert.False(AuthService.ChangePassword(user.Id, "password", out var sameAsDefault));
-        Assert.Contains("different from the default", sameAsDefault);
+        Assert.False(AuthService.ChangePassword(user.Id, temporary, out var sameAsTemporary));
+        Assert.Contains("different from the current", sameAsTemporary);
 
         Assert.True(AuthService.ChangePassword(user.Id, "chalk-board", out _));
         Assert.False(AuthService.CurrentUser!.MustChangePassword);
-        Assert.False(AuthService.Login(user.Username, "password", out _));
+        Assert.False(AuthService.Login(user.Username, temporary, out _));
         Assert.True(AuthService.Login(user.Username, "chalk-board", out _));
         AuthService.Logout();
     }
@@ -69,18 +75,23 @@ public class AuthTests
         Assert.True(user.IsAdminAccountant);
         AuthService.ChangePassword(user.Id, "ledger-book", out _);
 
-        AuthService.SaveUser(user.Id, user.Username, "Head Of School", "", "Head Teacher", null);
+        Assert.Equal("", AuthService.SaveUser(user.Id, user.Username, "Head Of School", "", "Head Teacher", null));
         var edited = AuthService.GetUsers().Single(item => item.Id == user.Id);
         Assert.True(edited.IsHeadTeacher);
         Assert.Equal("Head Of School", edited.FullName);
         Assert.True(AuthService.Login(user.Username, "ledger-book", out _));
 
-        AuthService.ResetPassword(user.Id);
+        // An edit with a new password stores it.
+        AuthService.SaveUser(user.Id, user.Username, "Head Of School", "chalk-dust", "Head Teacher", null);
+        Assert.False(AuthService.Login(user.Username, "ledger-book", out _));
+        Assert.True(AuthService.Login(user.Username, "chalk-dust", out _));
+
+        var temporary = AuthService.ResetPassword(user.Id);
         Assert.True(AuthService.CurrentUser!.MustChangePassword);
-        Assert.True(AuthService.Login(user.Username, "password", out _));
+        Assert.True(AuthService.Login(user.Username, temporary, out _));
 
         AuthService.DeleteUser(user.Id);
-        Assert.False(AuthService.Login(user.Username, "password", out _));
+        Assert.False(AuthService.Login(user.Username, temporary, out _));
         Assert.DoesNotContain(AuthService.GetUsers(), item => item.Id == user.Id);
         AuthService.Logout();
     }
