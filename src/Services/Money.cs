@@ -10,8 +10,9 @@ public static class Money
 {
     /// <summary>
     /// Strips "GHS" or "GH₵" in any case, then tries the current culture and then the invariant
-    /// one. Empty, unparseable and negative input fail. Example: "GHS 12.345" is 1234.5 hundredths,
-    /// which rounds away from zero to 1235.
+    /// one, first without group separators and then with them, so "12.50" is twelve cedis fifty
+    /// even where the dot groups thousands. Empty, unparseable, negative and too large input fail.
+    /// Example: "GHS 12.345" is 1234.5 hundredths, which rounds away from zero to 1235.
     /// </summary>
     public static bool TryParsePesewas(string? input, out long pesewas)
     {
@@ -20,10 +21,13 @@ public static class Money
         var clean = input.Trim().Replace("GHS", "", StringComparison.OrdinalIgnoreCase)
                                  .Replace("GH₵", "", StringComparison.OrdinalIgnoreCase)
                                  .Trim();
-        if (!decimal.TryParse(clean, NumberStyles.Number, CultureInfo.CurrentCulture, out var value))
-            if (!decimal.TryParse(clean, NumberStyles.Number, CultureInfo.InvariantCulture, out value))
-                return false;
-        if (value < 0) return false;
+        var noGroups = NumberStyles.Number & ~NumberStyles.AllowThousands;
+        if (!decimal.TryParse(clean, noGroups, CultureInfo.CurrentCulture, out var value))
+            if (!decimal.TryParse(clean, noGroups, CultureInfo.InvariantCulture, out value))
+                if (!decimal.TryParse(clean, NumberStyles.Number, CultureInfo.CurrentCulture, out value))
+                    if (!decimal.TryParse(clean, NumberStyles.Number, CultureInfo.InvariantCulture, out value))
+                        return false;
+        if (value < 0 || value > long.MaxValue / 100m) return false;
         pesewas = decimal.ToInt64(decimal.Round(value * 100m, 0, MidpointRounding.AwayFromZero));
         return true;
     }

@@ -413,8 +413,9 @@ public static class SbaReportService
     }
 
     /// <summary>
-    /// Returns the distinct subject names recorded for this class and term, sorted by name; they
-    /// become both the broadsheet columns and the set of subjects that make up each total.
+    /// Returns the subject names recorded for this class and term, distinct without regard to
+    /// letter case and sorted by name; they become both the broadsheet columns and the set of
+    /// subjects that make up each total.
     /// </summary>
     private static List<string> GetSubjects(string classLevel, AcademicCycle cycle)
     {
@@ -433,7 +434,13 @@ public static class SbaReportService
         using var reader = command.ExecuteReader();
         while (reader.Read())
         {
-            subjects.Add(reader["Subject"].ToString() ?? "");
+            // A subject spelled in another letter case is the same Scores entry, so only its first
+            // spelling is listed; listing both would count that score twice.
+            var subject = reader["Subject"].ToString() ?? "";
+            if (!subjects.Contains(subject, StringComparer.OrdinalIgnoreCase))
+            {
+                subjects.Add(subject);
+            }
         }
 
         return subjects;

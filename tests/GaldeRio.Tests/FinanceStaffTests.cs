@@ -99,6 +99,26 @@ public sealed class FinanceStaffTests : IDisposable
     }
 
     [Fact]
+    public void AmountText_ReadsADotDecimalWhereTheDotGroupsThousands_AndRefusesTooLargeAmounts()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        try
+        {
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            Assert.True(Money.TryParsePesewas("12.50", out var dotDecimal));
+            Assert.True(Money.TryParsePesewas("1.250,75", out var grouped));
+            Assert.Equal((1250L, 125075L), (dotDecimal, grouped));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+
+        Assert.False(Money.TryParsePesewas("99999999999999999999", out _));
+        Assert.False(Money.TryParsePesewas("9999999999999999999999999999", out _));
+    }
+
+    [Fact]
     public void MaintenanceUpdatesAndDeletesPaymentsAndRestoresTheTriggers()
     {
         int student = WindowRows.SaveStudent("Ama", "Finance", "Upper Primary", "BASIC FIVE", "Existing", "1903-1904", "First-Term");

@@ -113,6 +113,23 @@ public class ReportTests
     }
 
     [Fact]
+    public void BroadsheetReport_CountsASubjectSavedInTwoLetterCasesOnce()
+    {
+        var classLevel = Unique("Class");
+        var ama = WindowRows.SaveStudent("Ama", "Asante", classLevel, classLevel);
+        var kofi = WindowRows.SaveStudent("Kofi", "Badu", classLevel, classLevel);
+        WindowRows.SaveSba(classLevel, "Mathematics", (ama, 70, 70));
+        WindowRows.SaveSba(classLevel, "mathematics", (kofi, 60, 60));
+
+        var report = SbaReportService.BroadsheetReport(classLevel);
+
+        var rows = report.Data!.Rows.Cast<System.Data.DataRow>().ToList();
+        Assert.Equal(["Student Name", "Mathematics", "Total Score", "Position"],
+            report.Data.Columns.Cast<System.Data.DataColumn>().Select(column => column.ColumnName));
+        Assert.Equal(["70", "60"], rows.Select(row => row["Total Score"].ToString()));
+    }
+
+    [Fact]
     public void GetTerminalReport_GivesSubjectLinesWithPositionsAndTheClassRank()
     {
         var classLevel = Unique("Class");
