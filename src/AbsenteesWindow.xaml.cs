@@ -45,7 +45,9 @@ namespace GaldeRio
             catch (Exception ex)
             {
                 MessageBox.Show("Absentees could not be loaded.\n\n" + ex.Message, "Absentees Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                Close();
+                // Closed once the window runs: a window closed while still being built makes the
+                // caller's Show or ShowDialog throw.
+                Dispatcher.InvokeAsync(Close);
             }
         }
 

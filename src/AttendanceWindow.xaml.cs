@@ -108,6 +108,11 @@ namespace GaldeRio
 
         private readonly AcademicCycle activeCycle;
         private readonly List<string>? allowedClasses;
+        /// <summary>
+        /// The date the grid's roster was loaded for; saving writes under it, not under a date
+        /// picked since.
+        /// </summary>
+        private DateTime rosterDate;
 
         /// <summary>
         /// Passes null, which means no restriction, so every class in the catalog is offered.
@@ -198,6 +203,7 @@ namespace GaldeRio
             }
 
                 dgAttendance.ItemsSource = rows;
+                rosterDate = attendanceDate;
             }
             catch (Exception ex)
             {
@@ -225,7 +231,7 @@ namespace GaldeRio
                 return;
             }
 
-            DateTime attendanceDate = dpAttendanceDate.SelectedDate ?? DateTime.Today;
+            DateTime attendanceDate = rosterDate;
 
             try
             {

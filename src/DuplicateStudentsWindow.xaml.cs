@@ -25,8 +25,8 @@ namespace GaldeRio
             LoadDuplicates();
         }
         /// <summary>
-        /// Is true only if the latest delete action removed at least one record, so a caller can
-        /// check after the window closes whether to reload its data.
+        /// Is true once any delete action has removed at least one record, so a caller can check
+        /// after the window closes whether to reload its data.
         /// </summary>
         public bool RecordsChanged { get; private set; }
         private void LoadDuplicates()
@@ -49,7 +49,9 @@ namespace GaldeRio
                 MessageBox.Show("Duplicate records could not be loaded.\n\n" + ex.Message, "Duplicate Finder Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 // If the scan throws, the error is shown and the window closes rather than showing
                 // a stale or empty list.
-                Close();
+                // Closed once the window runs: a window closed while still being built makes the
+                // caller's Show or ShowDialog throw.
+                Dispatcher.InvokeAsync(Close);
             }
         }
         private void btnDeleteCopies_Click(object sender, RoutedEventArgs e)
@@ -61,7 +63,7 @@ namespace GaldeRio
                 // Sends the current criteria instead of the listed IDs, so the service picks which
                 // copy to keep in each group.
                 int count = StudentMaintenanceService.DeleteDuplicateCopies(GetSelectedCriteria());
-                RecordsChanged = count > 0;
+                RecordsChanged |= count > 0;
                 MessageBox.Show($"{count} duplicate copy record(s) deleted.", "Duplicate Cleanup Complete", MessageBoxButton.OK, MessageBoxImage.Information);
                 // Rescans so the grid, summary and button states reflect what remains.
                 LoadDuplicates();
@@ -77,7 +79,7 @@ namespace GaldeRio
                 // Deletes every listed ID, including the record that would otherwise be kept as
                 // the original.
                 int count = StudentMaintenanceService.DeleteStudents(duplicateStudents.Select(student => student.Id));
-                RecordsChanged = count > 0;
+                RecordsChanged |= count > 0;
                 MessageBox.Show($"{count} listed duplicate record(s) deleted.", "Duplicate Cleanup Complete", MessageBoxButton.OK, MessageBoxImage.Information);
                 LoadDuplicates();
             }

@@ -3,7 +3,7 @@
  * reads student, staff, class, gender, term-week, weekly-notice and finance figures over one
  * SQLite connection. It stores them in public properties and rebinds the window's DataContext to
  * itself so the bindings pick up the new lists and maxima. The same load runs again whenever the
- * window is reactivated, on refresh, and after the import and settings dialogs close. Role checks
+ * window is reactivated after a good load, on refresh, and after the import and settings dialogs close. Role checks
  * read the shared AuthService.CurrentUser, and an update check may run once the window has loaded.
  */
 using System;
@@ -52,6 +52,11 @@ public partial class MainWindow : Window
     /// the text block directly.
     /// </summary>
     private readonly DispatcherTimer dashboardClockTimer = new();
+    /// <summary>
+    /// Set when a load fails and cleared when one succeeds. While set, activations do not reload,
+    /// because dismissing the error box reactivates the window and would show the error again.
+    /// </summary>
+    private bool dashboardLoadFailed;
 
     public MainWindow()
     {
@@ -85,6 +90,8 @@ public partial class MainWindow : Window
         dashboardClockTimer.Interval = TimeSpan.FromSeconds(1);
         dashboardClockTimer.Tick += (_, _) => txtDashboardClock.Text = DateTime.Now.ToString("HH:mm:ss");
         dashboardClockTimer.Start();
+        // Stopped when the window closes, such as at logout, so no closed dashboard keeps ticking.
+        Closed += (_, _) => dashboardClockTimer.Stop();
     }
 
     private void ApplyRoleAccess()
@@ -153,7 +160,8 @@ public partial class MainWindow : Window
     /// <summary>
     /// Fires on every activation, including a switch back from another application, so each one
     /// costs a full reload. The IsLoaded check skips activations that come before the window has
-    /// loaded, since the constructor has already done the first load.
+    /// loaded, since the constructor has already done the first load. After a failed load only
+    /// Refresh or another dialog's reload tries again.
     /// </summary>
     protected override void OnActivated(EventArgs e)
     {
@@ -161,7 +169,7 @@ public partial class MainWindow : Window
 
         // When the dashboard comes back after importing/registering/deleting students,
         // the total student count must refresh from SQLite immediately.
-        if (IsLoaded)
+        if (IsLoaded && !dashboardLoadFailed)
         {
             LoadDashboardData();
         }
@@ -280,9 +288,11 @@ public partial class MainWindow : Window
             // notifications.
             DataContext = null;
             DataContext = this;
+            dashboardLoadFailed = false;
         }
         catch (Exception ex)
         {
+            dashboardLoadFailed = true;
             MessageBox.Show("Dashboard data could not be loaded.\n\n" + ex.Message, "Dashboard Error", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
@@ -329,11 +339,12 @@ public partial class MainWindow : Window
                     lookup[className] = row;
                 }
 
-                row.MaleCount = male;
-                row.FemaleCount = female;
+                // Adds rather than sets, so a class stored in two letter cases sums both groups.
+                row.MaleCount += male;
+                row.FemaleCount += female;
                 // Unspecified is whatever is left over: with a total of 30, 12 male and 15 female
                 // it is 3; the clamp keeps it from going negative.
-                row.UnspecifiedCount = Math.Max(0, total - male - female);
+                row.UnspecifiedCount += Math.Max(0, total - male - female);
             }
         }
 

@@ -396,7 +396,9 @@ public partial class RegistrationWindow : Window
                     MessageBoxButton.OK,
                     MessageBoxImage.Warning);
 
-                Close();
+                // Closed once the window runs: a window closed while still being built makes the
+                // caller's Show or ShowDialog throw.
+                Dispatcher.InvokeAsync(Close);
                 return;
             }
 
@@ -440,7 +442,7 @@ public partial class RegistrationWindow : Window
                 MessageBoxButton.OK,
                 MessageBoxImage.Error);
 
-            Close();
+            Dispatcher.InvokeAsync(Close);
         }
     }
 

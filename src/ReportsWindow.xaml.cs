@@ -91,7 +91,8 @@ namespace GaldeRio
             var filter = new ReportFilterWindow("Debtors List", false, true, true) { Owner = this };
             filter.ShowDialog();
             // The cutoff arrives as a whole percentage from 25 to 100 and defaults to 100.
-            if (filter.Accepted) ShowReport(ReportService.DebtorsList(filter.SelectedClass, filter.CutoffPercent));
+            // These three reports need a class, so Continue with none picked shows nothing.
+            if (filter.Accepted && filter.SelectedClass != null) ShowReport(ReportService.DebtorsList(filter.SelectedClass, filter.CutoffPercent));
         }
 
         private void btnDailyIncome_Click(object sender, RoutedEventArgs e)
@@ -147,7 +148,7 @@ namespace GaldeRio
             var filter = new ReportFilterWindow("Broadsheet", false, true, false) { Owner = this };
             filter.ShowDialog();
             // No teacher check here, so these two reports stay open to every role.
-            if (filter.Accepted) ShowReport(SbaReportService.BroadsheetReport(filter.SelectedClass!));
+            if (filter.Accepted && filter.SelectedClass != null) ShowReport(SbaReportService.BroadsheetReport(filter.SelectedClass));
         }
 
         private void btnTerminalReport_Click(object sender, RoutedEventArgs e)
@@ -155,7 +156,7 @@ namespace GaldeRio
             var filter = new ReportFilterWindow("Terminal Report", false, true, false) { Owner = this };
             filter.ShowDialog();
             // Opens a further modal window for the chosen class rather than a report viewer.
-            if (filter.Accepted) new TerminalReportSelectionWindow(filter.SelectedClass!) { Owner = this }.ShowDialog();
+            if (filter.Accepted && filter.SelectedClass != null) new TerminalReportSelectionWindow(filter.SelectedClass) { Owner = this }.ShowDialog();
         }
     }
 }

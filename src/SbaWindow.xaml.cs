@@ -200,8 +200,9 @@ public partial class SbaWindow : Window
 
         try
         {
-            // Rows are read from the grid's items, so any edits the grid has already pushed into
-            // the rows are included.
+            // A cell still being edited is committed first, so its mark is saved and the refresh
+            // after the save does not run inside an edit. Rows are then read from the grid's items.
+            dgSba.CommitEdit(DataGridEditingUnit.Row, true);
             var rows = dgSba.Items.OfType<SbaRow>().ToList();
             foreach (var row in rows)
             {

@@ -78,10 +78,9 @@ public partial class SettingsWindow : Window
             // saved as typed text, even if it is not a number.
             var prefix = DatabaseService.GetTermSettingPrefix(new Services.AcademicCycle(year, term));
             // Dates are kept as yyyy-MM-dd, which LoadExistingSettings reads back with
-            // DateTime.TryParse. A cleared date is not written, so any earlier value under this
-            // prefix stays as it was.
-            if (dpStartDate.SelectedDate is { } startDate) DatabaseService.SaveSetting(prefix + "StartDate", startDate.ToString("yyyy-MM-dd"));
-            if (dpEndDate.SelectedDate is { } endDate) DatabaseService.SaveSetting(prefix + "EndDate", endDate.ToString("yyyy-MM-dd"));
+            // DateTime.TryParse. A cleared date is written as empty text, so it stays cleared.
+            DatabaseService.SaveSetting(prefix + "StartDate", dpStartDate.SelectedDate?.ToString("yyyy-MM-dd") ?? "");
+            DatabaseService.SaveSetting(prefix + "EndDate", dpEndDate.SelectedDate?.ToString("yyyy-MM-dd") ?? "");
             DatabaseService.SaveSetting(prefix + "Weeks", txtWeeks.Text.Trim());
             SaveSelectedWeeklyReminder(prefix);
             SaveBackupSettings();

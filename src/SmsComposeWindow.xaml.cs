@@ -52,7 +52,9 @@ public partial class SmsComposeWindow : Window
                 {
                     MessageBox.Show("The selected student could not be found.",
                         "Student Not Found", MessageBoxButton.OK, MessageBoxImage.Warning);
-                    Close();
+                    // Closed once the window runs: a window closed while still being built makes the
+                    // caller's Show or ShowDialog throw.
+                    Dispatcher.InvokeAsync(Close);
                     return;
                 }
 
@@ -73,7 +75,7 @@ public partial class SmsComposeWindow : Window
         {
             MessageBox.Show("Student details could not be loaded.\n\n" + ex.Message,
                 "Database Error", MessageBoxButton.OK, MessageBoxImage.Error);
-            Close();
+            Dispatcher.InvokeAsync(Close);
         }
     }
 

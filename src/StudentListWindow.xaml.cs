@@ -135,7 +135,8 @@ public partial class StudentListWindow : Window
                         MiddleName = reader["MiddleName"].ToString(),
                         LastName = reader["LastName"].ToString(),
                         Gender = reader["Gender"].ToString(),
-                        Age = Convert.ToInt32(reader["Age"]),
+                        // A DOB the query cannot read as a date gives a NULL age, shown as 0.
+                        Age = reader["Age"] == DBNull.Value ? 0 : Convert.ToInt32(reader["Age"]),
                         Department = reader["Department"].ToString(),
                         ClassLevel = reader["ClassLevel"].ToString(),
                         FatherPhone = reader["FatherPhone"].ToString(),
