@@ -3,8 +3,9 @@
  * reads student, staff, class, gender, term-week, weekly-notice and finance figures over one
  * SQLite connection. It stores them in public properties and rebinds the window's DataContext to
  * itself so the bindings pick up the new lists and maxima. The same load runs again whenever the
- * window is reactivated after a good load, on refresh, and after the import and settings dialogs close. Role checks
- * read the shared AuthService.CurrentUser, and an update check may run once the window has loaded.
+ * window is reactivated after a good load, on refresh, and after the import and settings dialogs
+ * close. Role checks read the shared AuthService.CurrentUser, and an update check may run once the
+ * window has loaded.
  */
 using System;
 using System.Collections;

@@ -52,8 +52,8 @@ public partial class SmsComposeWindow : Window
                 {
                     MessageBox.Show("The selected student could not be found.",
                         "Student Not Found", MessageBoxButton.OK, MessageBoxImage.Warning);
-                    // Closed once the window runs: a window closed while still being built makes the
-                    // caller's Show or ShowDialog throw.
+                    // Closed once the window runs: a window closed while still being built makes
+                    // the caller's Show or ShowDialog throw.
                     Dispatcher.InvokeAsync(Close);
                     return;
                 }
