@@ -22,11 +22,11 @@ public static class Money
                                  .Replace("GH₵", "", StringComparison.OrdinalIgnoreCase)
                                  .Trim();
         var noGroups = NumberStyles.Number & ~NumberStyles.AllowThousands;
-        if (!decimal.TryParse(clean, noGroups, CultureInfo.CurrentCulture, out var value))
-            if (!decimal.TryParse(clean, noGroups, CultureInfo.InvariantCulture, out value))
-                if (!decimal.TryParse(clean, NumberStyles.Number, CultureInfo.CurrentCulture, out value))
-                    if (!decimal.TryParse(clean, NumberStyles.Number, CultureInfo.InvariantCulture, out value))
-                        return false;
+        if (!decimal.TryParse(clean, noGroups, CultureInfo.CurrentCulture, out var value) &&
+            !decimal.TryParse(clean, noGroups, CultureInfo.InvariantCulture, out value) &&
+            !decimal.TryParse(clean, NumberStyles.Number, CultureInfo.CurrentCulture, out value) &&
+            !decimal.TryParse(clean, NumberStyles.Number, CultureInfo.InvariantCulture, out value))
+            return false;
         if (value < 0 || value > long.MaxValue / 100m) return false;
         pesewas = decimal.ToInt64(decimal.Round(value * 100m, 0, MidpointRounding.AwayFromZero));
         return true;
