@@ -146,8 +146,8 @@ public partial class StudentListWindow : Window
 
                     student.FullName = BuildFullName(student.FirstName, student.MiddleName, student.LastName);
 
-                    // Stage 3: attach the active-term balance so the screen can
-                    // show overdue and fully-paid children at a glance.
+                    // Attach the active-term balance so the screen can show overdue and
+                    // fully-paid children at a glance.
                     var totals = FinanceService.GetStudentTotals(student.Id, cycle);
                     student.ActiveBalancePesewas = totals.BalancePesewas;
                     // A child with no bill for the term is never marked paid, even with a zero
@@ -278,8 +278,8 @@ public partial class StudentListWindow : Window
 
     private void btnClearStudentDatabase_Click(object sender, RoutedEventArgs e)
     {
-        // Spec 8.3.2: database-wide destructive maintenance is a system-
-        // administration function, not an ordinary administrator action.
+        // Database-wide destructive maintenance is a system-administration
+        // function, not an ordinary administrator action.
         if (AuthService.CurrentUser?.IsAdminAccountant == true)
         {
             MessageBox.Show(
@@ -357,8 +357,8 @@ public partial class StudentListWindow : Window
         if (studentId == 0)
             return;
 
-        // Stage 3 hard rule: a child who owes nothing for the active term
-        // cannot receive any payment.
+        // Hard rule: a child who owes nothing for the active term cannot
+        // receive any payment.
         var totals = FinanceService.GetStudentTotals(studentId, DatabaseService.GetAcademicCycle());
         // Repeats the IsPaidForActiveTerm test with fresh totals, so a row drawn before a payment
         // made elsewhere cannot bypass it. The reload then updates that stale row.
@@ -455,7 +455,7 @@ public partial class StudentListWindow : Window
         public string MotherPhone { get; set; }
         public string StudentGroup { get; set; }
 
-        // Stage 3: signed balance for the active term (negative = credit).
+        // Signed balance for the active term (negative = credit).
         public long ActiveBalancePesewas { get; set; }
 
         // True when the child has a bill for the active term and nothing owing.

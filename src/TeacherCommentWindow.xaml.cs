@@ -11,8 +11,8 @@ using GaldeRio.Services;
 namespace GaldeRio;
 
 /// <summary>
-/// Stage 8: a class teacher captures conduct/attitude/interest, the
-/// class teacher's remarks, and the promotion decision.
+/// A class teacher captures conduct/attitude/interest, the class
+/// teacher's remarks, and the promotion decision.
 /// </summary>
 public partial class TeacherCommentWindow : Window
 {
