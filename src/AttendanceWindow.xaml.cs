@@ -117,7 +117,7 @@ namespace GaldeRio
         /// <summary>
         /// Passes null, which means no restriction, so every class in the catalog is offered.
         /// </summary>
-        public AttendanceWindow() : this((List<string>?)null) { }
+        public AttendanceWindow() : this(null) { }
 
         public AttendanceWindow(List<string>? allowedClasses)
         {

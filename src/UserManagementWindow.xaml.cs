@@ -84,7 +84,7 @@ public partial class UserManagementWindow : Window
                 Username = reader["Username"].ToString() ?? "",
                 PasswordStatus = Convert.ToInt32(reader["MustChangePassword"]) == 1 ? "Reset Required" : "Private",
                 Role = reader["Role"].ToString() ?? "",
-                StaffId = reader["StaffId"] == DBNull.Value ? (int?)null : Convert.ToInt32(reader["StaffId"]),
+                StaffId = reader["StaffId"] == DBNull.Value ? null : Convert.ToInt32(reader["StaffId"]),
                 AssignedClasses = reader["AssignedClasses"].ToString() ?? ""
             });
         }

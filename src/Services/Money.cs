@@ -32,6 +32,6 @@ public static class Money
         return true;
     }
 
-    public static string Format(long pesewas) => $"GHS {(decimal)pesewas / 100m:0.00}";
+    public static string Format(long pesewas) => $"GHS {pesewas / 100m:0.00}";
     public static decimal ToDecimal(long pesewas) => pesewas / 100m;
 }
