@@ -157,15 +157,15 @@ public partial class SettingsWindow : Window
 
     /// <summary>
     /// Reads the reminder for the selected week under the prefix of the year and term now on
-    /// screen, falling back to a fixed default year and First-Term when those are blank. Text typed
-    /// for the previous week is replaced, and only the week selected when Save is pressed gets
-    /// written.
+    /// screen, falling back to DatabaseService's default year and term when those are blank. Text
+    /// typed for the previous week is replaced, and only the week selected when Save is pressed
+    /// gets written.
     /// </summary>
     private void LoadSelectedWeeklyReminder()
     {
         if (cmbReminderWeek is null || txtWeeklyReminder is null || cmbReminderWeek.SelectedItem is null) return;
-        string year = string.IsNullOrWhiteSpace(txtYear.Text) ? "2026-2027" : txtYear.Text.Trim();
-        string term = (cmbTerm.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Content.ToString() ?? "First-Term";
+        string year = string.IsNullOrWhiteSpace(txtYear.Text) ? DatabaseService.DefaultAcademicYear : txtYear.Text.Trim();
+        string term = (cmbTerm.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Content.ToString() ?? DatabaseService.DefaultTerm;
         string prefix = DatabaseService.GetTermSettingPrefix(new Services.AcademicCycle(year, term));
         int week = GetSelectedReminderWeek();
         txtWeeklyReminder.Text = DatabaseService.GetSetting(prefix + $"WeeklyReminder:Week{week}", "");
@@ -209,8 +209,8 @@ public partial class SettingsWindow : Window
     {
         // Text that is not a whole number falls back to 24 hours and 30 copies; numbers are passed
         // on as entered, negatives included.
-        int frequency = int.TryParse(txtBackupFrequency.Text, out var f) ? f : 24;
-        int retention = int.TryParse(txtBackupRetention.Text, out var r) ? r : 30;
+        int frequency = int.TryParse(txtBackupFrequency.Text, out var parsedFrequency) ? parsedFrequency : BackupService.DefaultFrequencyHours;
+        int retention = int.TryParse(txtBackupRetention.Text, out var parsedRetention) ? parsedRetention : BackupService.DefaultRetentionCount;
 
         BackupService.SaveSettings(
             chkBackupEnabled.IsChecked == true,

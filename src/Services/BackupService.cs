@@ -61,8 +61,8 @@ public static class BackupService
 {
     private const string BackupFilePrefix = "GaldeRio_Backup_";
     private const string BackupFilePattern = "GaldeRio_Backup_*.zip";
-    private const int DefaultFrequencyHours = 24;
-    private const int DefaultRetentionCount = 30;
+    public const int DefaultFrequencyHours = 24;
+    public const int DefaultRetentionCount = 30;
 
     /// <summary>
     /// timer stays null until StartAutomaticBackups runs, and once set it makes later starts do
