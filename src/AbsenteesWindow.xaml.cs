@@ -81,7 +81,7 @@ namespace GaldeRio
             MessageBox.Show(message, "Absentee Notification", MessageBoxButton.OK, failures.Count == 0 ? MessageBoxImage.Information : MessageBoxImage.Warning);
         }
 
-        private async System.Threading.Tasks.Task SendParentMessage(AbsenteeItem absentee, string parentName, string phone, List<string> failures, Action markDelivered)
+        private async Task SendParentMessage(AbsenteeItem absentee, string parentName, string phone, List<string> failures, Action markDelivered)
         {
             string message = BuildMessage(absentee, parentName);
             SmsResult result = await SmsService.SendSmsAsync(phone, message, null);

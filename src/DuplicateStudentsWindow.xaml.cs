@@ -38,13 +38,13 @@ namespace GaldeRio
                 dgDuplicates.ItemsSource = duplicateStudents;
                 // Counts groups by case-insensitive distinct key, so keys "SMITH|ANN", "smith|ann"
                 // and "LEE|BO" count as 2 groups.
-                int duplicateGroups = duplicateStudents.Select(student => student.DuplicateKey).Distinct(System.StringComparer.OrdinalIgnoreCase).Count();
+                int duplicateGroups = duplicateStudents.Select(student => student.DuplicateKey).Distinct(StringComparer.OrdinalIgnoreCase).Count();
                 string labels = string.Join(", ", criteria.GetSelectedLabels());
                 txtSummary.Text = duplicateStudents.Count == 0 ? "No duplicate students were found using: " + labels + "." : $"{duplicateStudents.Count} duplicate records found across {duplicateGroups} matching groups using: {labels}.";
                 btnDeleteCopies.IsEnabled = duplicateStudents.Count > 0;
                 btnDeleteAllListed.IsEnabled = duplicateStudents.Count > 0;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 MessageBox.Show("Duplicate records could not be loaded.\n\n" + ex.Message, "Duplicate Finder Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 // If the scan throws, the error is shown and the window closes rather than showing
@@ -68,7 +68,7 @@ namespace GaldeRio
                 // Rescans so the grid, summary and button states reflect what remains.
                 LoadDuplicates();
             }
-            catch (System.Exception ex) { MessageBox.Show("Duplicate copies could not be deleted.\n\n" + ex.Message, "Delete Error", MessageBoxButton.OK, MessageBoxImage.Error); }
+            catch (Exception ex) { MessageBox.Show("Duplicate copies could not be deleted.\n\n" + ex.Message, "Delete Error", MessageBoxButton.OK, MessageBoxImage.Error); }
         }
         private void btnDeleteAllListed_Click(object sender, RoutedEventArgs e)
         {
@@ -83,7 +83,7 @@ namespace GaldeRio
                 MessageBox.Show($"{count} listed duplicate record(s) deleted.", "Duplicate Cleanup Complete", MessageBoxButton.OK, MessageBoxImage.Information);
                 LoadDuplicates();
             }
-            catch (System.Exception ex) { MessageBox.Show("Listed duplicate records could not be deleted.\n\n" + ex.Message, "Delete Error", MessageBoxButton.OK, MessageBoxImage.Error); }
+            catch (Exception ex) { MessageBox.Show("Listed duplicate records could not be deleted.\n\n" + ex.Message, "Delete Error", MessageBoxButton.OK, MessageBoxImage.Error); }
         }
         private void btnClose_Click(object sender, RoutedEventArgs e) { Close(); }
         private void btnScan_Click(object sender, RoutedEventArgs e) { LoadDuplicates(); }

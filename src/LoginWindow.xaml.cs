@@ -61,7 +61,7 @@ namespace GaldeRio
                 if (failedLoginAttempts >= 3)
                 {
                     MessageBox.Show("Three wrong login attempts were detected. ZENNEBEX will now close.", "Login Security", MessageBoxButton.OK, MessageBoxImage.Error);
-                    System.Windows.Application.Current.Shutdown();
+                    Application.Current.Shutdown();
                     return;
                 }
                 MessageBox.Show(message + "\n\nAttempts remaining: " + attemptsRemaining, "Login Failed", MessageBoxButton.OK, MessageBoxImage.Warning);

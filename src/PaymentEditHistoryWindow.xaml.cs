@@ -74,8 +74,8 @@ namespace GaldeRio
                 return;
             }
 
-            var feeTypeItem = cmbFeeType.SelectedItem as System.Windows.Controls.ComboBoxItem;
-            var termItem = cmbTerm.SelectedItem as System.Windows.Controls.ComboBoxItem;
+            var feeTypeItem = cmbFeeType.SelectedItem as ComboBoxItem;
+            var termItem = cmbTerm.SelectedItem as ComboBoxItem;
             string feeType = feeTypeItem?.Content?.ToString();
             string term = termItem?.Content?.ToString();
 

@@ -24,7 +24,7 @@ public partial class PaymentReceiptWindow : Window
 
     private void LoadReceipt()
     {
-        GaldeRio.Services.ReportHeaderService.ApplyHeader(pnlSchoolHeader);
+        ReportHeaderService.ApplyHeader(pnlSchoolHeader);
         txtReceiptNo.Text = $"Receipt #: {receipt.ReceiptNumber}";
         // Date and time both come from the offset converted to the machine's local zone, and the
         // time uses a 12-hour clock with AM/PM.

@@ -76,7 +76,7 @@ public partial class SettingsWindow : Window
             // The prefix comes from the year and term just typed, so dates, weeks and reminder go
             // under the newly chosen cycle, not the one loaded when the window opened. Weeks is
             // saved as typed text, even if it is not a number.
-            var prefix = DatabaseService.GetTermSettingPrefix(new Services.AcademicCycle(year, term));
+            var prefix = DatabaseService.GetTermSettingPrefix(new AcademicCycle(year, term));
             // Dates are kept as yyyy-MM-dd, which LoadExistingSettings reads back with
             // DateTime.TryParse. A cleared date is written as empty text, so it stays cleared.
             DatabaseService.SaveSetting(prefix + "StartDate", dpStartDate.SelectedDate?.ToString("yyyy-MM-dd") ?? "");
@@ -166,7 +166,7 @@ public partial class SettingsWindow : Window
         if (cmbReminderWeek is null || txtWeeklyReminder is null || cmbReminderWeek.SelectedItem is null) return;
         string year = string.IsNullOrWhiteSpace(txtYear.Text) ? DatabaseService.DefaultAcademicYear : txtYear.Text.Trim();
         string term = (cmbTerm.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Content.ToString() ?? DatabaseService.DefaultTerm;
-        string prefix = DatabaseService.GetTermSettingPrefix(new Services.AcademicCycle(year, term));
+        string prefix = DatabaseService.GetTermSettingPrefix(new AcademicCycle(year, term));
         int week = GetSelectedReminderWeek();
         txtWeeklyReminder.Text = DatabaseService.GetSetting(prefix + $"WeeklyReminder:Week{week}", "");
     }

@@ -218,7 +218,7 @@ public partial class UserManagementWindow : Window
     /// </summary>
     private static int GetId(object sender) 
     {
-        if (sender is not System.Windows.FrameworkElement button || 
+        if (sender is not FrameworkElement button || 
             !int.TryParse(button.Tag?.ToString(), out int id))
         {
             return 0;
