@@ -84,11 +84,11 @@ namespace GaldeRio
 
         private void RecordType_Click(object sender, RoutedEventArgs e)
         {
-            if (sender is FrameworkElement fe)
+            if (sender is FrameworkElement element)
             {
                 // The clicked element's Tag decides the type, and a tag other than the three
                 // handled below is accepted without checks.
-                SelectedRecordType = fe.Tag?.ToString();
+                SelectedRecordType = element.Tag?.ToString();
 
                 // Payment and class list records are per-class — require class selection
                 if (SelectedRecordType == "Payment" || SelectedRecordType == "ClassList")

@@ -46,24 +46,24 @@ namespace GaldeRio
 
         private void dgPayments_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            var p = SelectedPayment;
+            var payment = SelectedPayment;
             // Runs when a reload clears the selection, leaving blank fields rather than stale
             // values.
-            if (p == null) { ClearForm(); return; }
+            if (payment == null) { ClearForm(); return; }
 
             // Populate edit fields from selected row
             foreach (ComboBoxItem item in cmbFeeType.Items)
-                item.IsSelected = item.Content.ToString() == p.FeeType;
+                item.IsSelected = item.Content.ToString() == payment.FeeType;
 
             // The stored pesewa amount is converted by Money.ToDecimal and shown with two decimal
             // places.
-            txtAmount.Text = Money.ToDecimal(p.AmountPesewas).ToString("0.00");
-            txtAcademicYear.Text = p.AcademicYear;
+            txtAmount.Text = Money.ToDecimal(payment.AmountPesewas).ToString("0.00");
+            txtAcademicYear.Text = payment.AcademicYear;
 
             // Fee type and term match item text exactly and case-sensitively, and an unmatched
             // value leaves that combo empty, so Save refuses until one is picked.
             foreach (ComboBoxItem item in cmbTerm.Items)
-                item.IsSelected = item.Content.ToString() == p.Term;
+                item.IsSelected = item.Content.ToString() == payment.Term;
         }
 
         private void btnSaveEdit_Click(object sender, RoutedEventArgs e)

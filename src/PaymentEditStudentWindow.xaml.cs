@@ -55,9 +55,9 @@ namespace GaldeRio
 
             // The student's name also appears in the history window's title and confirmation
             // prompts.
-            var w = new PaymentEditHistoryWindow(SelectedStudent.Id, SelectedStudent.FullName);
-            w.Owner = this;
-            w.ShowDialog();
+            var historyWindow = new PaymentEditHistoryWindow(SelectedStudent.Id, SelectedStudent.FullName);
+            historyWindow.Owner = this;
+            historyWindow.ShowDialog();
             // Reloads after the modal history window closes so the list reflects any payment
             // changes.
             LoadStudents();

@@ -351,9 +351,9 @@ public partial class PaymentWindow : Window
         
         // Stored payments may have changed during the edit, so history and totals are reloaded for
         // the current selection.
-        if (cmbStudents.SelectedItem is StudentItem student && cmbTerm.SelectedItem is ComboBoxItem cmbi)
+        if (cmbStudents.SelectedItem is StudentItem student && cmbTerm.SelectedItem is ComboBoxItem termItem)
         {
-            LoadPaymentHistory(student, cmbi.Content.ToString()!);
+            LoadPaymentHistory(student, termItem.Content.ToString()!);
             UpdateBalanceDisplay(null!, null!);
         }
     }

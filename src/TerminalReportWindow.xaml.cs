@@ -34,9 +34,9 @@ public partial class TerminalReportWindow : Window
         // The blank first entry stands for no promotion class, and LoadReport maps a null
         // PromoteTo to it.
         cmbPromoteTo.Items.Add("");
-        foreach (string c in SchoolCatalog.AllClasses)
+        foreach (string className in SchoolCatalog.AllClasses)
         {
-            cmbPromoteTo.Items.Add(c);
+            cmbPromoteTo.Items.Add(className);
         }
     }
 

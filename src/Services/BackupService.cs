@@ -188,8 +188,8 @@ public static class BackupService
         var userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         foreach (var candidate in new[] { Path.Combine(userProfile, "Google Drive", "ZENNEBEX Backups"), Path.Combine(userProfile, "My Drive", "ZENNEBEX Backups") })
         {
-            var parentInfo = Directory.GetParent(candidate)?.FullName;
-            if (!string.IsNullOrWhiteSpace(parentInfo) && Directory.Exists(parentInfo))
+            var parentFolder = Directory.GetParent(candidate)?.FullName;
+            if (!string.IsNullOrWhiteSpace(parentFolder) && Directory.Exists(parentFolder))
             {
                 return candidate;
             }
