@@ -155,14 +155,14 @@ namespace GaldeRio
 
             try
             {
-            using (SqliteConnection conn = DatabaseService.OpenConnection())
-            using (SqliteCommand cmd = conn.CreateCommand())
-            {
-                // The LEFT JOIN keeps the date, term and year in its ON clause so students without
-                // a record still appear. Filtering on those columns in WHERE would drop such
-                // students. Their NULL status is shown as Present. The name skips a blank middle
-                // name, so Ama, '  ', Mensah gives "Ama Mensah".
-                cmd.CommandText = @"
+                using (SqliteConnection conn = DatabaseService.OpenConnection())
+                using (SqliteCommand cmd = conn.CreateCommand())
+                {
+                    // The LEFT JOIN keeps the date, term and year in its ON clause so students
+                    // without a record still appear. Filtering on those columns in WHERE would drop
+                    // such students. Their NULL status is shown as Present. The name skips a blank
+                    // middle name, so Ama, '  ', Mensah gives "Ama Mensah".
+                    cmd.CommandText = @"
                         SELECT
                             s.Id,
                             s.FirstName ||
@@ -181,26 +181,26 @@ namespace GaldeRio
                         WHERE s.ClassLevel = @class
                         ORDER BY s.LastName, s.FirstName";
 
-                cmd.Parameters.AddWithValue("@class", selectedClass);
-                // Must use the same format as the save below, or saved records won't join to the
-                // roster.
-                cmd.Parameters.AddWithValue("@date", attendanceDate.ToString("yyyy-MM-dd"));
-                cmd.Parameters.AddWithValue("@term", activeCycle.Term);
-                cmd.Parameters.AddWithValue("@year", activeCycle.Year);
+                    cmd.Parameters.AddWithValue("@class", selectedClass);
+                    // Must use the same format as the save below, or saved records won't join to
+                    // the roster.
+                    cmd.Parameters.AddWithValue("@date", attendanceDate.ToString("yyyy-MM-dd"));
+                    cmd.Parameters.AddWithValue("@term", activeCycle.Term);
+                    cmd.Parameters.AddWithValue("@year", activeCycle.Year);
 
-                using SqliteDataReader reader = cmd.ExecuteReader();
-                while (reader.Read())
-                {
-                    // Status passes through NormalizeStatus in its setter, so any unexpected
-                    // stored text shows as Present.
-                    rows.Add(new AttendanceRow
+                    using SqliteDataReader reader = cmd.ExecuteReader();
+                    while (reader.Read())
                     {
-                        Id = Convert.ToInt32(reader["Id"]),
-                        Name = reader["Name"].ToString()!,
-                        Status = reader["Status"].ToString()!
-                    });
+                        // Status passes through NormalizeStatus in its setter, so any unexpected
+                        // stored text shows as Present.
+                        rows.Add(new AttendanceRow
+                        {
+                            Id = Convert.ToInt32(reader["Id"]),
+                            Name = reader["Name"].ToString()!,
+                            Status = reader["Status"].ToString()!
+                        });
+                    }
                 }
-            }
 
                 dgAttendance.ItemsSource = rows;
                 rosterDate = attendanceDate;
@@ -235,37 +235,37 @@ namespace GaldeRio
 
             try
             {
-            using (SqliteConnection conn = DatabaseService.OpenConnection())
-            using (SqliteTransaction transaction = conn.BeginTransaction())
-            {
-                foreach (object item in dgAttendance.Items)
+                using (SqliteConnection conn = DatabaseService.OpenConnection())
+                using (SqliteTransaction transaction = conn.BeginTransaction())
                 {
-                    // Skips anything in Items that isn't a row, such as the grid's new-item
-                    // placeholder.
-                    if (item is not AttendanceRow row)
-                        continue;
+                    foreach (object item in dgAttendance.Items)
+                    {
+                        // Skips anything in Items that isn't a row, such as the grid's new-item
+                        // placeholder.
+                        if (item is not AttendanceRow row)
+                            continue;
 
-                    using SqliteCommand cmd = conn.CreateCommand();
-                    cmd.Transaction = transaction;
-                    // Every student is written, Present included, so saving again overwrites each
-                    // status. The ON CONFLICT target needs a unique constraint on these four
-                    // columns of the table.
-                    cmd.CommandText = @"
+                        using SqliteCommand cmd = conn.CreateCommand();
+                        cmd.Transaction = transaction;
+                        // Every student is written, Present included, so saving again overwrites
+                        // each status. The ON CONFLICT target needs a unique constraint on these
+                        // four columns of the table.
+                        cmd.CommandText = @"
                                     INSERT INTO Attendance (StudentId, Date, Status, Term, AcademicYear)
                                     VALUES (@studentId, @date, @status, @term, @year)
                                     ON CONFLICT(StudentId, Date, Term, AcademicYear)
                                     DO UPDATE SET Status = excluded.Status";
 
-                    cmd.Parameters.AddWithValue("@studentId", row.Id);
-                    cmd.Parameters.AddWithValue("@date", attendanceDate.ToString("yyyy-MM-dd"));
-                    cmd.Parameters.AddWithValue("@status", string.IsNullOrWhiteSpace(row.Status) ? "Present" : row.Status);
-                    cmd.Parameters.AddWithValue("@term", activeCycle.Term);
-                    cmd.Parameters.AddWithValue("@year", activeCycle.Year);
-                    cmd.ExecuteNonQuery();
-                }
+                        cmd.Parameters.AddWithValue("@studentId", row.Id);
+                        cmd.Parameters.AddWithValue("@date", attendanceDate.ToString("yyyy-MM-dd"));
+                        cmd.Parameters.AddWithValue("@status", string.IsNullOrWhiteSpace(row.Status) ? "Present" : row.Status);
+                        cmd.Parameters.AddWithValue("@term", activeCycle.Term);
+                        cmd.Parameters.AddWithValue("@year", activeCycle.Year);
+                        cmd.ExecuteNonQuery();
+                    }
 
-                transaction.Commit();
-            }
+                    transaction.Commit();
+                }
 
                 MessageBox.Show($"Attendance saved for {attendanceDate:yyyy-MM-dd} ({activeCycle.Year} - {activeCycle.Term}).", "Attendance Saved", MessageBoxButton.OK, MessageBoxImage.Information);
             }

@@ -94,7 +94,14 @@ namespace GaldeRio
         private void CriteriaChanged(object sender, RoutedEventArgs e) { if (IsLoaded) LoadDuplicates(); }
         private DuplicateMatchCriteria GetSelectedCriteria()
         {
-            DuplicateMatchCriteria criteria = new DuplicateMatchCriteria{FirstName=chkFirstName.IsChecked==true,LastName=chkLastName.IsChecked==true,DateOfBirth=chkDob.IsChecked==true,Father=chkFather.IsChecked==true,Mother=chkMother.IsChecked==true};
+            DuplicateMatchCriteria criteria = new DuplicateMatchCriteria
+            {
+                FirstName = chkFirstName.IsChecked == true,
+                LastName = chkLastName.IsChecked == true,
+                DateOfBirth = chkDob.IsChecked == true,
+                Father = chkFather.IsChecked == true,
+                Mother = chkMother.IsChecked == true
+            };
             // If no field is ticked, first name is forced on in both the criteria and the
             // checkbox, so a scan never runs without a field.
             if (!criteria.HasAnySelection())

@@ -28,7 +28,7 @@ namespace GaldeRio
             InitializeComponent();
             Title = "ZENNEBEX 2.7 - V: " + UpdateService.CurrentVersion;
             BrandingService.ApplyLogo(imgLogo);
-            Loaded += (_,_)=>btnLogin.Focus();
+            Loaded += (_, _) => btnLogin.Focus();
         }
         private void btnLogin_Click(object sender, RoutedEventArgs e)
         {

@@ -250,38 +250,38 @@ public partial class MainWindow : Window
             }
             else
             {
-            var totals = FinanceService.GetSchoolTotals(academicCycle);
-            txtFinanceCycle.Text = academicCycle.Year + " / " + academicCycle.Term;
-            // Three bars for the cycle. A negative balance is shown as 0 in both the bar length
-            // and its text.
-            var bars = new List<FinanceBar>
-            {
-                new FinanceBar
+                var totals = FinanceService.GetSchoolTotals(academicCycle);
+                txtFinanceCycle.Text = academicCycle.Year + " / " + academicCycle.Term;
+                // Three bars for the cycle. A negative balance is shown as 0 in both the bar length
+                // and its text.
+                var bars = new List<FinanceBar>
                 {
-                    Label = "Total Bill",
-                    Value = totals.TotalBillPesewas,
-                    FormattedValue = Money.Format(totals.TotalBillPesewas),
-                    Brush = Brushes.DodgerBlue
-                },
-                new FinanceBar
-                {
-                    Label = "Collected So Far",
-                    Value = totals.TotalCollectedPesewas,
-                    FormattedValue = Money.Format(totals.TotalCollectedPesewas),
-                    Brush = Brushes.MediumSeaGreen
-                },
-                new FinanceBar
-                {
-                    Label = "Left To Collect",
-                    Value = Math.Max(0, totals.BalancePesewas),
-                    FormattedValue = Money.Format(Math.Max(0, totals.BalancePesewas)),
-                    Brush = Brushes.Crimson
-                }
-            };
-            FinanceBars = bars;
-            // Found only after the clamp, so a negative balance cannot lower the maximum used for
-            // the bars.
-            MaxFinanceValue = GetMaxFinanceValue(bars);
+                    new FinanceBar
+                    {
+                        Label = "Total Bill",
+                        Value = totals.TotalBillPesewas,
+                        FormattedValue = Money.Format(totals.TotalBillPesewas),
+                        Brush = Brushes.DodgerBlue
+                    },
+                    new FinanceBar
+                    {
+                        Label = "Collected So Far",
+                        Value = totals.TotalCollectedPesewas,
+                        FormattedValue = Money.Format(totals.TotalCollectedPesewas),
+                        Brush = Brushes.MediumSeaGreen
+                    },
+                    new FinanceBar
+                    {
+                        Label = "Left To Collect",
+                        Value = Math.Max(0, totals.BalancePesewas),
+                        FormattedValue = Money.Format(Math.Max(0, totals.BalancePesewas)),
+                        Brush = Brushes.Crimson
+                    }
+                };
+                FinanceBars = bars;
+                // Found only after the clamp, so a negative balance cannot lower the maximum used
+                // for the bars.
+                MaxFinanceValue = GetMaxFinanceValue(bars);
             }
 
             // Assigning the same object again would not refresh anything; clearing it first makes

@@ -226,16 +226,16 @@ public partial class PaymentWindow : Window
             var receipt = new PaymentReceiptInfo
             {
                 ReceiptNumber = receiptNumber,
-                PaymentDate   = paymentDate,
-                StudentName   = selectedStudent.DisplayName,
-                ClassLevel    = selectedStudent.ClassLevel,
-                AcademicYear  = activeCycle.Year,
-                Term          = selectedTerm,
-                PaidFor       = selectedFeeType,
+                PaymentDate = paymentDate,
+                StudentName = selectedStudent.DisplayName,
+                ClassLevel = selectedStudent.ClassLevel,
+                AcademicYear = activeCycle.Year,
+                Term = selectedTerm,
+                PaidFor = selectedFeeType,
                 TotalBillPesewas = totals.TotalBillPesewas,
                 AmountPaidPesewas = amountPesewas,
-                BalancePesewas= newBalance,
-                ProcessedBy   = !string.IsNullOrWhiteSpace(AuthService.CurrentUser?.FullName) ? AuthService.CurrentUser!.FullName : AuthService.CurrentUser?.Username ?? "Unknown"
+                BalancePesewas = newBalance,
+                ProcessedBy = !string.IsNullOrWhiteSpace(AuthService.CurrentUser?.FullName) ? AuthService.CurrentUser!.FullName : AuthService.CurrentUser?.Username ?? "Unknown"
             };
 
             string message = $"Payment received: {Money.Format(amountPesewas)} for {selectedStudent.DisplayName} ({activeCycle.Year} - {selectedTerm}). Remaining balance: {Money.Format(newBalance)}. Thank you. - {SmsService.SenderId}";

@@ -359,9 +359,9 @@ public partial class RegistrationWindow : Window
     {
         // ShowDialog blocks this form until the import window closes.
         StudentImportWindow importWindow = new()
-    {
-        Owner = this
-    };
+        {
+            Owner = this
+        };
 
         importWindow.ShowDialog();
     }

@@ -59,7 +59,7 @@ public partial class TeacherCommentWindow : Window
             Attitude = txtAttitude.Text.Trim(),
             Interest = txtInterest.Text.Trim(),
             ClassTeacherRemarks = txtRemarks.Text.Trim(),
-            PromoteTo = (cmbPromoteTo.SelectedItem?.ToString()) ?? ""
+            PromoteTo = cmbPromoteTo.SelectedItem?.ToString() ?? ""
         });
 
         MessageBox.Show("Teacher's comment saved.", "Teacher's Comment", MessageBoxButton.OK, MessageBoxImage.Information);
