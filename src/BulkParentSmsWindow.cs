@@ -11,7 +11,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows;
-using Microsoft.Data.Sqlite;
 using GaldeRio.Services;
 
 namespace GaldeRio;

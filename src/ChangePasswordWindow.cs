@@ -3,7 +3,6 @@
  * then tells the caller through PasswordChanged whether the change succeeded.
  */
 using System.Windows;
-using System.Windows.Controls;
 using GaldeRio.Services;
 
 namespace GaldeRio;

@@ -8,7 +8,6 @@
  * window has loaded.
  */
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;

@@ -7,7 +7,6 @@
  * is read once when the window is built, and both loading and saving use it.
  */
 using GaldeRio.Services;
-using Microsoft.Data.Sqlite;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

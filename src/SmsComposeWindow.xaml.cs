@@ -6,7 +6,6 @@
  * window opened. Tag buttons insert the placeholders that RenderMessage later replaces.
  */
 using GaldeRio.Services;
-using Microsoft.Data.Sqlite;
 using System;
 using System.Collections.Generic;
 using System.Linq;

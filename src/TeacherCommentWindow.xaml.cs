@@ -5,7 +5,6 @@
  */
 using System;
 using System.Windows;
-using System.Windows.Controls;
 using GaldeRio.Services;
 
 namespace GaldeRio;

@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using GaldeRio.Services;
-using Microsoft.Data.Sqlite;
 
 namespace GaldeRio;
 

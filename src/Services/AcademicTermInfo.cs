@@ -3,8 +3,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Data.Common;
-using Microsoft.Data.Sqlite;
 
 namespace GaldeRio.Services;
 

@@ -5,8 +5,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Data.Common;
-using Microsoft.Data.Sqlite;
 
 namespace GaldeRio.Services;
 

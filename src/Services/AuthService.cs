@@ -9,10 +9,8 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Data.Common;
 using System.Security.Cryptography;
 using System.Text;
-using Microsoft.Data.Sqlite;
 
 namespace GaldeRio.Services
 {

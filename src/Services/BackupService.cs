@@ -16,7 +16,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Threading;
-using Microsoft.Data.Sqlite;
 
 namespace GaldeRio.Services;
 

@@ -4,7 +4,6 @@
  * together with a DuplicateKey string.
  */
 using System.Collections.Generic;
-using Microsoft.Data.Sqlite;
 
 namespace GaldeRio.Services;
 

@@ -5,8 +5,6 @@
  * protection triggers off on their own connection. They turn them back on in a finally block, so
  * the triggers are restored even when the statement throws.
  */
-using Microsoft.Data.Sqlite;
-
 namespace GaldeRio.Services;
 
 public static class PaymentMaintenanceService

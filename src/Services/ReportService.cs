@@ -8,7 +8,6 @@
  * from stored settings through GetTermDateRange.
  */
 using System.Data;
-using Microsoft.Data.Sqlite;
 
 namespace GaldeRio.Services;
 

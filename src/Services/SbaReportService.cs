@@ -8,8 +8,6 @@
  * agree on totals and positions. Each helper opens and disposes its own connection, and nothing is
  * cached between calls.
  */
-using Microsoft.Data.Sqlite;
-
 namespace GaldeRio.Services;
 
 public static class SbaReportService

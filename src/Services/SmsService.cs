@@ -9,7 +9,6 @@
  */
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text;
 
