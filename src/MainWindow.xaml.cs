@@ -14,6 +14,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
+using Microsoft.Data.Sqlite;
 using GaldeRio.Services;
 
 namespace GaldeRio;
@@ -186,7 +187,7 @@ public partial class MainWindow : Window
         {
             using var connection = DatabaseService.OpenConnection();
 
-            using (var studentsCommand = new Microsoft.Data.Sqlite.SqliteCommand("SELECT COUNT(*) FROM Students", connection))
+            using (var studentsCommand = new SqliteCommand("SELECT COUNT(*) FROM Students", connection))
             {
                 var value = studentsCommand.ExecuteScalar();
                 // COUNT(*) always yields a number, so the null and DBNull branch only guards the
@@ -194,7 +195,7 @@ public partial class MainWindow : Window
                 txtTotalStudents.Text = value == null || value == DBNull.Value ? "0" : value.ToString();
             }
 
-            using (var staffCommand = new Microsoft.Data.Sqlite.SqliteCommand("SELECT COUNT(*) FROM Staff", connection))
+            using (var staffCommand = new SqliteCommand("SELECT COUNT(*) FROM Staff", connection))
             {
                 var value = staffCommand.ExecuteScalar();
                 txtTotalStaff.Text = value == null || value == DBNull.Value ? "0" : value.ToString();
@@ -203,7 +204,7 @@ public partial class MainWindow : Window
             var populations = new List<ClassPopulation>();
             // One bar per distinct ClassLevel stored on students, sorted as text, so classes with
             // no students do not appear here.
-            using (var populationCommand = new Microsoft.Data.Sqlite.SqliteCommand(
+            using (var populationCommand = new SqliteCommand(
                 "SELECT ClassLevel, COUNT(*) FROM Students GROUP BY ClassLevel ORDER BY ClassLevel", connection))
             using (var reader = populationCommand.ExecuteReader())
             {
@@ -301,7 +302,7 @@ public partial class MainWindow : Window
     /// Seeds a row for every catalog class so classes with no students still show zeros. The
     /// case-insensitive lookup lets a stored "basic 1" merge into a catalog "Basic 1".
     /// </summary>
-    private void LoadGenderData(Microsoft.Data.Sqlite.SqliteConnection connection)
+    private void LoadGenderData(SqliteConnection connection)
     {
         var lookup = new Dictionary<string, ClassGenderSummary>(StringComparer.OrdinalIgnoreCase);
         foreach (var className in SchoolCatalog.AllClasses)

@@ -6,6 +6,7 @@
  */
 using System;
 using System.Windows;
+using System.Windows.Controls;
 using GaldeRio.Services;
 
 namespace GaldeRio
@@ -28,7 +29,7 @@ namespace GaldeRio
             var current = DatabaseService.GetAcademicCycle();
             txtAcademicYear.Text = current.Year;
 
-            foreach (System.Windows.Controls.ComboBoxItem item in cmbTerm.Items)
+            foreach (ComboBoxItem item in cmbTerm.Items)
             {
                 // Matches the live term against each item's text ignoring case, and if none
                 // matches, no term is selected and Continue warns until one is chosen.
@@ -40,7 +41,7 @@ namespace GaldeRio
         {
             string year = txtAcademicYear.Text.Trim();
             // Null when no term item is selected, which the check below rejects.
-            string term = (cmbTerm.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Content?.ToString();
+            string term = (cmbTerm.SelectedItem as ComboBoxItem)?.Content?.ToString();
 
             if (string.IsNullOrWhiteSpace(year) || string.IsNullOrWhiteSpace(term))
             {

@@ -13,6 +13,7 @@ using GaldeRio.Services;
 using static GaldeRio.Services.StudentRegistrationRules;
 using Microsoft.Data.Sqlite;
 using System.Windows;
+using System.Windows.Controls;
 
 namespace GaldeRio;
 
@@ -108,7 +109,7 @@ public partial class RegistrationWindow : Window
     /// <summary>
     /// Calculates age whenever the selected date changes.
     /// </summary>
-    private void dpDOB_SelectedDateChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void dpDOB_SelectedDateChanged(object sender, SelectionChangedEventArgs e)
     {
         // Reset age each time date changes
         txtAge.Text = "";
@@ -130,7 +131,7 @@ public partial class RegistrationWindow : Window
     /// <summary>
     /// Loads class levels when a department is selected.
     /// </summary>
-    private void cmbDepartment_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void cmbDepartment_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         // Always clear class first
         cmbClass.Items.Clear();
@@ -450,7 +451,7 @@ public partial class RegistrationWindow : Window
     /// Selects the first item whose text equals value ignoring case; if none matches, the current
     /// selection is left unchanged, so a blank or unknown stored value leaves the box as it was.
     /// </summary>
-    private static void SelectComboValue(System.Windows.Controls.ComboBox comboBox, string value)
+    private static void SelectComboValue(ComboBox comboBox, string value)
     {
         for (int index = 0; index < comboBox.Items.Count; index++)
         {
@@ -468,8 +469,8 @@ public partial class RegistrationWindow : Window
     /// leading zero that saving removed.
     /// </summary>
     private static void SetPhoneFields(
-        System.Windows.Controls.ComboBox countryComboBox,
-        System.Windows.Controls.TextBox phoneTextBox,
+        ComboBox countryComboBox,
+        TextBox phoneTextBox,
         string phone)
     {
         string digitsOnly = new((phone ?? "").Where(char.IsDigit).ToArray());

@@ -1,4 +1,6 @@
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
 using GaldeRio.Services;
 
 namespace GaldeRio
@@ -16,17 +18,17 @@ namespace GaldeRio
             dgReport.ItemsSource = report.Data.DefaultView;
         }
 
-        private void dgReport_AutoGeneratingColumn(object sender, System.Windows.Controls.DataGridAutoGeneratingColumnEventArgs e)
+        private void dgReport_AutoGeneratingColumn(object sender, DataGridAutoGeneratingColumnEventArgs e)
         {
             // Binds by indexer, so a column name with dots (the subjects "R.M.E" and "O.W.O.P") is not
             // read as a property chain.
-            if (e.Column is System.Windows.Controls.DataGridBoundColumn column)
-                column.Binding = new System.Windows.Data.Binding($"[{e.PropertyName}]");
+            if (e.Column is DataGridBoundColumn column)
+                column.Binding = new Binding($"[{e.PropertyName}]");
         }
 
         private void btnPrint_Click(object sender, RoutedEventArgs e)
         {
-            var dialog = new System.Windows.Controls.PrintDialog();
+            var dialog = new PrintDialog();
             if (dialog.ShowDialog() == true)
                 dialog.PrintVisual(pnlReport, txtTitle.Text);
         }

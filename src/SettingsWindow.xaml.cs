@@ -12,6 +12,7 @@ using Microsoft.Win32;
 using System;
 using System.Linq;
 using System.Windows;
+using System.Windows.Controls;
 
 namespace GaldeRio;
 
@@ -32,7 +33,7 @@ public partial class SettingsWindow : Window
         // matches, no term is selected.
         foreach (var item in cmbTerm.Items)
         {
-            if (item is System.Windows.Controls.ComboBoxItem cbItem &&
+            if (item is ComboBoxItem cbItem &&
                 string.Equals(cbItem.Content.ToString(), cycle.Term, StringComparison.OrdinalIgnoreCase))
             {
                 cbItem.IsSelected = true;
@@ -61,7 +62,7 @@ public partial class SettingsWindow : Window
     private void btnSaveSettings_Click(object sender, RoutedEventArgs e)
     {
         string year = txtYear.Text.Trim();
-        string term = (cmbTerm.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Content.ToString() ?? "";
+        string term = (cmbTerm.SelectedItem as ComboBoxItem)?.Content.ToString() ?? "";
 
         if (string.IsNullOrWhiteSpace(year) || string.IsNullOrWhiteSpace(term))
         {
@@ -103,7 +104,7 @@ public partial class SettingsWindow : Window
         ownerInformationWindow.ShowDialog();
     }
 
-    private void TermDate_Changed(object sender, System.Windows.Controls.SelectionChangedEventArgs e) => UpdateWeekPreview();
+    private void TermDate_Changed(object sender, SelectionChangedEventArgs e) => UpdateWeekPreview();
 
     private void UpdateWeekPreview()
     {
@@ -153,7 +154,7 @@ public partial class SettingsWindow : Window
         }
     }
 
-    private void cmbReminderWeek_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e) => LoadSelectedWeeklyReminder();
+    private void cmbReminderWeek_SelectionChanged(object sender, SelectionChangedEventArgs e) => LoadSelectedWeeklyReminder();
 
     /// <summary>
     /// Reads the reminder for the selected week under the prefix of the year and term now on
@@ -165,7 +166,7 @@ public partial class SettingsWindow : Window
     {
         if (cmbReminderWeek is null || txtWeeklyReminder is null || cmbReminderWeek.SelectedItem is null) return;
         string year = string.IsNullOrWhiteSpace(txtYear.Text) ? DatabaseService.DefaultAcademicYear : txtYear.Text.Trim();
-        string term = (cmbTerm.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Content.ToString() ?? DatabaseService.DefaultTerm;
+        string term = (cmbTerm.SelectedItem as ComboBoxItem)?.Content.ToString() ?? DatabaseService.DefaultTerm;
         string prefix = DatabaseService.GetTermSettingPrefix(new AcademicCycle(year, term));
         int week = GetSelectedReminderWeek();
         txtWeeklyReminder.Text = DatabaseService.GetSetting(prefix + $"WeeklyReminder:Week{week}", "");

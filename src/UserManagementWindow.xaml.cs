@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
+using System.Windows.Controls;
 using GaldeRio.Services;
 
 namespace GaldeRio;
@@ -106,7 +107,7 @@ public partial class UserManagementWindow : Window
         }
 
         // The role is the selected ComboBoxItem's Content text, for example "Teacher".
-        var role = ((System.Windows.Controls.ContentControl)cmbRole.SelectedItem).Content.ToString() ?? "";
+        var role = ((ContentControl)cmbRole.SelectedItem).Content.ToString() ?? "";
         // With no staff selected the link is null.
         int? staffId = cmbStaff.SelectedValue is null ? null : Convert.ToInt32(cmbStaff.SelectedValue);
 
@@ -202,7 +203,7 @@ public partial class UserManagementWindow : Window
     {
         foreach (var item in cmbRole.Items)
         {
-            if (item is System.Windows.Controls.ComboBoxItem comboItem &&
+            if (item is ComboBoxItem comboItem &&
                 comboItem.Content.ToString() == role)
             {
                 comboItem.IsSelected = true;

@@ -6,6 +6,8 @@
  * send or a zero-income skip, so a failed send is tried again on the next tick. Errors and the
  * latest outcome go to settings rather than being thrown.
  */
+using System.Windows.Threading;
+
 namespace GaldeRio.Services;
 
 public static class OwnerIncomeSmsService
@@ -24,7 +26,7 @@ public static class OwnerIncomeSmsService
     /// Created once by StartAutomaticOwnerIncomeSms; a non-null value means the schedule is already
     /// running.
     /// </summary>
-    private static System.Windows.Threading.DispatcherTimer? timer;
+    private static DispatcherTimer? timer;
     /// <summary>
     /// Set while a check is in progress. Ticks arrive on the UI thread, so this plain flag is
     /// enough to stop a slow async send from overlapping the next tick.
@@ -39,7 +41,7 @@ public static class OwnerIncomeSmsService
             return;
         }
 
-        timer = new System.Windows.Threading.DispatcherTimer
+        timer = new DispatcherTimer
         {
             Interval = TimeSpan.FromMinutes(1)
         };

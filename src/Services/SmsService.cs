@@ -11,6 +11,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text.Json;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace GaldeRio.Services;
 
@@ -248,15 +249,15 @@ public static class SmsService
 
     private static bool LooksLikeHtml(string value)
     {
-        return System.Text.RegularExpressions.Regex.IsMatch(
+        return Regex.IsMatch(
             value,
             @"<\s*(html|head|body|title|center|h1|hr)\b",
-            System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            RegexOptions.IgnoreCase);
     }
 
     private static string LimitMessage(string value)
     {
-        var text = System.Text.RegularExpressions.Regex
+        var text = Regex
             .Replace(value ?? "", @"\s+", " ")
             .Trim();
 
